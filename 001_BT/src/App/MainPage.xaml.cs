@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BT.BLE;
-using BT.BT;
-using BT.Data;
 using System.Timers;
 using System.Diagnostics;
 using System.Threading.Tasks;
@@ -17,8 +14,6 @@ namespace BT
 {
     public partial class MainPage : ContentPage
     {
-        public static MainPage rootPage;
-
         private Label FuelSensorListTitle;
         private MyButton SortDevicesByFrequencyBtn;
         private MyButton SortDevicesBySerialNumberBtn;
@@ -34,22 +29,6 @@ namespace BT
         private ScrollView DebugScrollView;
         private Label DebugLabel;
 
-
-        public MainPage()
-        {
-            InitializeComponent();
-
-            sfListView.ItemsSource = Globals.BluetoothService.Devices;
-
-            rootPage = this;
-
-            MainGrid.Children.Add(new GridLoading());
-
-            DebugLabel.Text = Globals.Debug;
-
-            if (!Globals.IsDebug)
-                DebugLayout.HeightRequest = 0;
-        }
 
         private void InitializeComponent()
         {
@@ -338,219 +317,6 @@ namespace BT
             rootLayout.Children.Add(MainGrid);
 
             Content = rootLayout;
-        }
-
-
-        public void OnClearDebugClicked(object sender, EventArgs e)
-        {
-            Globals.KillDebugs++;
-        }
-
-        public void OnAutoScrollToggled(object sender, ToggledEventArgs e)
-        {
-            Globals.AutoScrollDebug = e.Value;
-
-            if (Globals.AutoScrollDebug)
-            {
-                Debug.Log("AUTO SCROLL ENABLED (DEBUG)");
-                Globals.RefreshDebug++;
-            }
-            else
-                Debug.Log("AUTO SCROLL DISABLED (DEBUG)");
-        }
-
-        private void DevicesListView_ItemTapped(object sender, Syncfusion.ListView.XForms.ItemTappedEventArgs e)
-        {
-            if (e.ItemData is DescoveredDevice device)
-            {
-                if (Globals.Lang.TryGetValue("cynovel_fuel_sensor", out string sText))
-                {
-                    if (device.Device.Name.ToLower().Contains(sText.ToLower()))
-                    {
-                        Xamarin.Forms.Application.Current.MainPage.Navigation.PushAsync(new GridDetails(device.Device));
-                    }
-                }
-
-                if (Globals.Lang.TryGetValue("multi_scan", out string mText))
-                {
-                    if (device.Device.Name.ToLower().Contains(mText.ToLower()))
-                    {
-                        Xamarin.Forms.Application.Current.MainPage.Navigation.PushAsync(new GridMultiScanLogs(device.Device));
-                    }
-                }
-            }
-        }
-
-        private void SortDevicesByFrequency_Clicked(object sender, EventArgs e)
-        {
-            Globals.Debug = "";
-            Globals.BluetoothService.Devices = new ObservableCollection<DescoveredDevice>(Globals.BluetoothService.Devices.OrderByDescending(d => d.Frequency));
-            OnPropertyChanged(nameof(Globals.BluetoothService.Devices));
-            sfListView.ItemsSource = Globals.BluetoothService.Devices;
-            sfListView.Refresh();
-            SortDevicesBySerialNumberBtn.IsVisible = true;
-            SortDevicesByFrequencyBtn.IsVisible = false;
-        }
-
-        private void SortDevicesBySerialNumber_Clicked(object sender, EventArgs e)
-        {
-            Globals.Debug = "";
-            Globals.BluetoothService.Devices = new ObservableCollection<DescoveredDevice>(Globals.BluetoothService.Devices.OrderBy(d => d.Device.Name));
-            OnPropertyChanged(nameof(Globals.BluetoothService.Devices));
-            sfListView.ItemsSource = Globals.BluetoothService.Devices;
-            sfListView.Refresh();
-            SortDevicesByFrequencyBtn.IsVisible = true;
-            SortDevicesBySerialNumberBtn.IsVisible = false;
-        }
-
-        private void About_Clicked(object sender, EventArgs e)
-        {
-            Xamarin.Forms.Application.Current.MainPage.Navigation.PushAsync(new AboutPopup());
-        }
-
-        private async void ExportAllExcel_Clicked(object sender, EventArgs e)
-        {
-            Globals.ProgressBar.IsVisible = true;
-
-            // Send Multi Scan Data ################################################################################################
-            if (!string.IsNullOrWhiteSpace(Globals.Config.MultiScanStatusDateTime) && Globals.Config.MultiScanReadyToUpload == "1" && !string.IsNullOrWhiteSpace(Globals.Config.MultiScanUrl))
-                try
-                {
-                    var response = await Globals.API.PostSelect(Globals.Config.MultiScanUrl, GetMultiscanLogs(true));
-                    if (response.Trim() == "SUCCESS")
-                        DataAccess.RemoveOldMultiscanLogs(); // Delete Data at Server Success
-                }
-                catch
-                {
-                }
-
-
-            // Send Fuel Sensors ##########################################################################################
-            List <DescoveredDevice> sendDevices = new List<DescoveredDevice>();
-            List<Task> sendTasks = new List<Task>();
-
-            foreach (DescoveredDevice _device in Globals.BluetoothService.Devices)
-            {
-                if (_device.BindCount > 20)
-                {
-                    sendTasks.Add(Task.Run(async () =>
-                    {
-                        try
-                        {
-                            string fuel = await FuelSensorService.GetFuelLevel(_device);
-                            if (fuel != "ERROR")
-                            {
-                                try
-                                {
-                                    await _device.Device.UpdateRssiAsync();
-                                    var response = await Globals.API.GetProcess(_device.Device.Id.ToString(), _device.Device.Name.ToString(), _device.RSSI, fuel, DateTime.Now.ToString(Globals.DateFormat));
-                                    if (response.Trim() == "SUCCESS")
-                                        lock (sendDevices)
-                                            sendDevices.Add(_device);
-                                }
-                                catch(Exception ex)
-                                {
-                                    Debug.Log(ex.ToString(), true);
-                                }
-                            }
-                        }
-                        catch (Exception ex)
-                        {
-                            Debug.Err(ex.ToString(), true);
-                        }
-                        finally
-                        {
-                            Globals.ProgressBar.IsVisible = false;
-                        }
-                    }));
-                }
-            }
-
-            await Task.WhenAll(sendTasks);
-            
-            if(sendDevices.Count > 0)
-                DataAccess.BulkInsertFuelLogs(sendDevices);
-
-            Globals.ProgressBar.IsVisible = false;
-
-            var answer = await DisplayAlert("", Globals.Lang["download_all_alert"], Globals.Lang["yes"], Globals.Lang["cancel"]);
-
-            if (answer)
-            {
-                try
-                {
-                    Services.FileAccess.SaveLogsFile(DataAccess.GetFuelLogs());
-                }
-                catch (Exception ex)
-                {
-                    Debug.Err(ex.ToString());
-                }
-            }
-        }
-
-
-        private void SetSfListViewRefresh(bool value)
-        {
-            pullToRefresh.IsRefreshing = value;
-
-            if (value)
-                Globals.Debug = "";
-
-            OnAllAutoPropertyChanged();
-
-            if (!value)
-                pullToRefresh.RefreshContentHeight = 0;
-        }
-
-        public async void RefreshingBluetoothDevices(object sender, EventArgs e)
-        {
-            SetSfListViewRefresh(true);
-
-            try
-            {
-                Globals.BluetoothService.ClearList();
-
-                Globals.Debug = Globals.Lang["scanning_devices"];
-
-                await Globals.BluetoothService.Adapter.StopScanningForDevicesAsync();
-
-                await Globals.BluetoothService.Adapter.StartScanningForDevicesAsync();
-            }
-            catch (Exception ex)
-            {
-                Debug.Err(ex.ToString(), true);
-            }
-            finally
-            {
-                Globals.Debug = "";
-                SetSfListViewRefresh(false);
-            }
-        }
-
-        public void AutoScrollToBottomLabel()
-        {
-            if (!Globals.AutoScrollDebug)
-                return;
-
-            DebugScrollView.ScrollToAsync(0, DebugLabel.Height, true);
-        }
-
-        public async void Refresh_Clicked(object sender, EventArgs e)
-        {
-            Globals.BluetoothService.ClearList();
-            await Globals.BluetoothService.Adapter.StopScanningForDevicesAsync();
-            await Globals.BluetoothService.Adapter.StartScanningForDevicesAsync();
-        }
-
-        public async void Debug_Clicked(object sender, EventArgs e)
-        {
-            if (Globals.BluetoothService.Devices.Count <= 0)
-            {
-                await DisplayAlert("", "NO DEVICE FOUND", "OK");
-                return;
-            }
-
-            await Navigation.PushAsync(new GridDebug());
         }
     }
 }

@@ -1,13 +1,11 @@
 using Syncfusion.SfDataGrid.XForms;
 using Syncfusion.SfChart.XForms;
-using BT.ViewModel;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Device = Xamarin.Forms.Device;
 
 using ClosedXML.Excel;
 using Xamarin.Essentials;
-using Syncfusion.XForms.PullToRefresh;
 using Newtonsoft.Json;
 
 namespace BT.View

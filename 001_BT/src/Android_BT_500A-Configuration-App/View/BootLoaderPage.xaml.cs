@@ -13,6 +13,13 @@ namespace BT.View
 {
     public partial class BootLoaderPage : ContentPage
     {
+        private StackLayout BootloaderHeader;
+        private StepView stepView1, stepView2, stepView3, stepView4, stepView5;
+        private Span spanBleName, spanBleSN, spanBleVersion, spanBleStatus;
+        private Span span1, span2, span3, span4;
+        private Span spanBootloaderEnablement, spanFirmwareUpgradeProgress, spanCompleted;
+        private MyButton btnRestart, btnSelectFile, btnUpload, btnExitOTA;
+
         private void InitializeComponent()
         {
             var styles = new ResourceDictionary();

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using System.Collections.Specialized;
 
 using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
 using Syncfusion.SfDataGrid.XForms;
 using Syncfusion.SfDataGrid.XForms.Exporting;
 

@@ -11,7 +11,6 @@ using Xamarin.Forms.Xaml;
 
 namespace BT.View;
 
-[XamlCompilation(XamlCompilationOptions.Compile)]
 public partial class CalibrationPage : ContentPage
 {
     public readonly BLEDevice device;

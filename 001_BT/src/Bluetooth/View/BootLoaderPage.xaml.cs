@@ -95,7 +95,7 @@ namespace BT.View
                         stepView4.Status = Syncfusion.XForms.ProgressBar.StepStatus.Completed;
                         break;
                     case 5:
-                        stepView5.Status = Syncfusion.XForms.ProgressBar.StepStatus.InProcess;
+                        stepView5.Status = Syncfusion.XForms.ProgressBar.StepStatus.InProgress;
                         await DisplayAlert("OTA", "The OTA firmware upgrade is complete.Please check the Bluetooth version number.", "OK");
                         break;
                 }

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using BT.Models;
 using BT.ViewModels;
 using Plugin.BLE.Abstractions.Contracts;
 using Xamarin.Essentials;

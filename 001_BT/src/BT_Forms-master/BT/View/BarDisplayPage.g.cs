@@ -8,6 +8,20 @@ namespace BT.View
 {
     public partial class BarDisplayPage : ContentPage
     {
+        private MyButton BackMainPage;
+        private Label SNLabel;
+        private Label BluetoothStatusLabel;
+        private AbsoluteLayout percentageHeight;
+        private Label percentageLabel;
+        private StackLayout LoadingView;
+        private SfCircularProgressBar ProgressBar;
+        private Grid ProgressContent;
+        private Label Loading;
+        private Label FrequencyLabel;
+        private Label FirmwareVersionLabel;
+        private Label EmptyLabel;
+        private Label FullLabel;
+
         private void InitializeComponent()
         {
             var styles = new ResourceDictionary();

@@ -1,0 +1,11 @@
+using Xamarin.Forms;
+
+namespace BT
+{
+    /// <summary>
+    /// The app's button.
+    /// </summary>
+    public class MyButton : Button
+    {
+    }
+}
