@@ -8,7 +8,6 @@ using Plugin.BLE;
 using Plugin.BLE.Abstractions;
 using Plugin.BLE.Abstractions.Contracts;
 using Plugin.BLE.Abstractions.EventArgs;
-using Plugin.BLE.Abstractions.Exceptions;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using System.IO;
@@ -20,18 +19,16 @@ using Color = Xamarin.Forms.Color;
 using Application = Xamarin.Forms.Application;
 using System.Threading.Tasks;
 using BT.View;
+using Rg.Plugins.Popup.Extensions;
 using Rg.Plugins.Popup.Services;
 using BT.Class;
-using Syncfusion.SfChart.XForms.Themes;
 using BT.ViewModels;
 using System.Net.Http;
 using Syncfusion.XForms.ProgressBar;
-using MvvmCross.Presenters.Hints;
 using Newtonsoft.Json.Linq;
 using Syncfusion.SfNumericTextBox.XForms;
 using Syncfusion.Licensing;
 using System.Collections;
-using Syncfusion.Data.Helper;
 
 namespace BT
 {
@@ -355,7 +352,7 @@ namespace BT
 
                     case AdvertisementRecordType.DeviceAddress:
                        
-                        String str1 = BitConverter.ToString(record.Data.Reverse().ToArray()).Replace("-", ":");
+                        String str1 = BitConverter.ToString(Enumerable.Reverse(record.Data).ToArray()).Replace("-", ":");
                         device.MacAddress = str1.ToUpper();
 
                         break;

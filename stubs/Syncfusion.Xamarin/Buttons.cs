@@ -13,8 +13,7 @@ namespace Syncfusion.XForms.Buttons
     public enum VisualType
     {
         Default,
-        Material,
-        Cupertino
+        Material
     }
 
     public class SfSwitch : Xamarin.Forms.View, ITextControl
@@ -37,9 +36,8 @@ namespace Syncfusion.XForms.Buttons
         }
 
         public VisualType VisualType { get; set; }
-        public bool AllowIndeterminateState { get; set; }
 
-        public IEnumerable<string> Render() => new[] { IsOn == true ? "[on]" : IsOn == false ? "[off]" : "[-]" };
+        public IEnumerable<string> Render() => new[] { StandIn.Named(this, IsOn == true ? "on" : IsOn == false ? "off" : "-", "switch") };
 
         public bool Toggle()
         {

@@ -15,7 +15,6 @@ namespace Syncfusion.SfChart.XForms
     {
         Center,
         Shift,
-        Fit,
         Hide
     }
 
@@ -28,9 +27,7 @@ namespace Syncfusion.SfChart.XForms
     public enum ChartPolarAngle
     {
         Rotate0,
-        Rotate90,
-        Rotate180,
-        Rotate270
+        Rotate180
     }
 
     public enum ChartLegendIcon
@@ -43,9 +40,7 @@ namespace Syncfusion.SfChart.XForms
     public enum SplineType
     {
         Natural,
-        Monotonic,
-        Cardinal,
-        Clamped
+        Cardinal
     }
 
     public class ChartTitle
@@ -125,7 +120,6 @@ namespace Syncfusion.SfChart.XForms
 
     public abstract class CartesianSeries : ChartSeries
     {
-        public ChartAxis XAxis { get; set; }
         public RangeAxisBase YAxis { get; set; }
     }
 
@@ -185,7 +179,6 @@ namespace Syncfusion.SfChart.XForms
     public class ChartPointInfo
     {
         public object DataPoint { get; set; }
-        public ChartSeries Series { get; set; }
     }
 
     public class ChartLegendItemClickedEventArgs : EventArgs
@@ -195,7 +188,6 @@ namespace Syncfusion.SfChart.XForms
 
     public class ChartSelectionEventArgs : EventArgs
     {
-        public ChartSeries SelectedSeries { get; set; }
         public int SelectedDataPointIndex { get; set; } = -1;
     }
 
@@ -208,7 +200,6 @@ namespace Syncfusion.SfChart.XForms
     {
         public ChartTitle Title { get; set; } = new ChartTitle();
         public ChartAxis PrimaryAxis { get; set; }
-        public RangeAxisBase SecondaryAxis { get; set; }
         public ChartSeriesCollection Series { get; set; } = new ChartSeriesCollection();
         public ChartBehaviorCollection ChartBehaviors { get; set; } = new ChartBehaviorCollection();
         public ChartLegend Legend { get; set; }

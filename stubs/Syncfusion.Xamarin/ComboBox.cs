@@ -11,16 +11,6 @@ using Xamarin.Forms.Platform.Text;
 
 namespace Syncfusion.XForms.ComboBox
 {
-    public class SelectionChangedEventArgs : EventArgs
-    {
-        public SelectionChangedEventArgs(object value)
-        {
-            Value = value;
-        }
-
-        public object Value { get; }
-    }
-
     public class SfComboBox : Xamarin.Forms.View, ITextControl
     {
         public static readonly BindableProperty DataSourceProperty = BindableProperty.Create(nameof(DataSource), typeof(IEnumerable), typeof(SfComboBox));
@@ -33,11 +23,8 @@ namespace Syncfusion.XForms.ComboBox
         private object selectedValue;
         private int selectedIndex = -1;
 
-        public event EventHandler<SelectionChangedEventArgs> SelectionChanged;
-
         public string DisplayMemberPath { get; set; }
         public string SelectedValuePath { get; set; }
-        public string Watermark { get; set; }
 
         public IEnumerable DataSource
         {
@@ -115,7 +102,7 @@ namespace Syncfusion.XForms.ComboBox
             }
         }
 
-        public IEnumerable<string> Render() => new[] { "[" + DisplayOf(selectedItem) + " v]" };
+        public IEnumerable<string> Render() => new[] { StandIn.Named(this, "[" + DisplayOf(selectedItem) + "]") };
 
         public bool Select(string item)
         {
@@ -139,8 +126,7 @@ namespace Syncfusion.XForms.ComboBox
             var items = Items();
             int index = item == null ? -1 : items.IndexOf(item);
             var value = item == null ? null : ValueOf(item);
-            bool changed = !Equals(selectedItem, item);
-            if (changed)
+            if (!Equals(selectedItem, item))
             {
                 selectedItem = item;
                 OnPropertyChanged(nameof(SelectedItem));
@@ -154,10 +140,6 @@ namespace Syncfusion.XForms.ComboBox
             {
                 selectedIndex = index;
                 OnPropertyChanged(nameof(SelectedIndex));
-            }
-            if (changed)
-            {
-                SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(item));
             }
         }
     }

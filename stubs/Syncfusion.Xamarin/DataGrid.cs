@@ -25,9 +25,7 @@ namespace Syncfusion.SfDataGrid.XForms
     {
         None,
         LastColumnFill,
-        Star,
-        Auto,
-        SizeToHeader
+        Star
     }
 
     public class DataGridStyle
@@ -43,13 +41,11 @@ namespace Syncfusion.SfDataGrid.XForms
 
     public class GridDoubleTappedEventArgs : EventArgs
     {
-        public GridDoubleTappedEventArgs(int rowIndex, object rowData)
+        public GridDoubleTappedEventArgs(object rowData)
         {
-            RowIndex = rowIndex;
             RowData = rowData;
         }
 
-        public int RowIndex { get; }
         public object RowData { get; }
     }
 
@@ -158,7 +154,7 @@ namespace Syncfusion.SfDataGrid.XForms
             {
                 return false;
             }
-            GridDoubleTapped?.Invoke(this, new GridDoubleTappedEventArgs(index + 1, rows[index]));
+            GridDoubleTapped?.Invoke(this, new GridDoubleTappedEventArgs(rows[index]));
             return true;
         }
 

@@ -15,35 +15,28 @@ namespace Syncfusion.ListView.XForms
     public enum AutoFitMode
     {
         None,
-        Height,
-        DynamicHeight
+        Height
     }
 
     public enum TouchGesture
     {
-        Tap,
-        DoubleTap,
-        Hold
+        Tap
     }
 
     public enum SelectionMode
     {
         None,
-        Single,
-        SingleDeselect,
-        Multiple
+        Single
     }
 
     public class ItemTappedEventArgs : EventArgs
     {
-        public ItemTappedEventArgs(object itemData, int position)
+        public ItemTappedEventArgs(object itemData)
         {
             ItemData = itemData;
-            Position = position;
         }
 
         public object ItemData { get; }
-        public int Position { get; }
     }
 
     public class SfListView : Xamarin.Forms.View, ITextControl
@@ -126,7 +119,7 @@ namespace Syncfusion.ListView.XForms
 
         public IEnumerable<string> Render()
         {
-            return Rows().Where(r => r.View.IsVisible).Select(r => Interaction.TextOf(r.View)).Where(t => !string.IsNullOrWhiteSpace(t)).ToList();
+            return Rows().Select(r => Interaction.TextOf(r.View)).Where(t => !string.IsNullOrWhiteSpace(t)).ToList();
         }
 
         public bool Tap(string text)
@@ -135,13 +128,12 @@ namespace Syncfusion.ListView.XForms
             {
                 return false;
             }
-            var current = Rows();
-            int position = current.FindIndex(r => r.View.IsVisible && StandIn.Matches(Interaction.TextOf(r.View), text));
-            if (position < 0)
+            var row = Rows().FirstOrDefault(r => StandIn.Matches(Interaction.TextOf(r.View), text));
+            if (row.View == null)
             {
                 return false;
             }
-            ItemTapped?.Invoke(this, new ItemTappedEventArgs(current[position].Item, position));
+            ItemTapped?.Invoke(this, new ItemTappedEventArgs(row.Item));
             return true;
         }
 

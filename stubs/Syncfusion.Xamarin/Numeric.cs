@@ -40,7 +40,7 @@ namespace Syncfusion.SfNumericUpDown.XForms
         public Color BorderColor { get; set; }
         public TextAlignment TextAlignment { get; set; }
 
-        public IEnumerable<string> Render() => new[] { "[" + StandIn.Number(Value) + "]" };
+        public IEnumerable<string> Render() => new[] { StandIn.Named(this, "[" + StandIn.Number(Value) + "]") };
 
         public bool Type(string value)
         {
@@ -94,7 +94,6 @@ namespace Syncfusion.SfNumericTextBox.XForms
         public double Maximum { get; set; } = double.MaxValue;
         public int MaximumNumberDecimalDigits { get; set; } = 2;
         public bool EnableGroupSeparator { get; set; }
-        public string Watermark { get; set; }
         public double FontSize { get; set; }
         public string FontFamily { get; set; }
         public FontAttributes FontAttributes { get; set; }
@@ -102,7 +101,7 @@ namespace Syncfusion.SfNumericTextBox.XForms
         public Color BorderColor { get; set; }
         public TextAlignment TextAlignment { get; set; }
 
-        public IEnumerable<string> Render() => new[] { "[" + StandIn.Number(Value) + "]" };
+        public IEnumerable<string> Render() => new[] { StandIn.Named(this, "[" + StandIn.Number(Value) + "]") };
 
         public bool Type(string value)
         {

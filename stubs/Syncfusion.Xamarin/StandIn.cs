@@ -5,6 +5,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using Xamarin.Forms;
 
 namespace Syncfusion.SfDataGrid.XForms
 {
@@ -52,6 +53,13 @@ namespace Syncfusion.SfDataGrid.XForms
 
         public static double Typed(double value, double minimum, double maximum, int decimalDigits) =>
             Math.Round(Math.Min(Math.Max(value, minimum), maximum), Math.Max(0, Math.Min(15, decimalDigits)));
+
+        // The line of a named control, as the text platform writes an Entry's or a Switch's.
+        public static string Named(Element control, string value, string fallbackName = null)
+        {
+            var name = control.StyleId ?? fallbackName;
+            return name == null ? value : name + ": " + value;
+        }
 
         public static string Number(double value) => value.ToString("0.###############", CultureInfo.InvariantCulture);
     }

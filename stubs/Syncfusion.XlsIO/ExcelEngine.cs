@@ -1,7 +1,6 @@
 // Stand-in for Syncfusion.XlsIO (Excel workbooks): ExcelEngine, IApplication, IWorkbooks, IWorkbook, IWorksheets,
-// IWorksheet, handing on to ClosedXML.
+// IWorksheet, handing on to ClosedXML. The grid's Excel export fills the workbook; the app saves and closes it.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using ClosedXML.Excel;
@@ -13,9 +12,8 @@ namespace Syncfusion.XlsIO
         IWorkbooks Workbooks { get; }
     }
 
-    public interface IWorkbooks : IEnumerable<IWorkbook>
+    public interface IWorkbooks
     {
-        int Count { get; }
         IWorkbook this[int index] { get; }
         IWorkbook Create(int worksheetsQuantity);
     }
@@ -27,15 +25,13 @@ namespace Syncfusion.XlsIO
         void Close();
     }
 
-    public interface IWorksheets : IEnumerable<IWorksheet>
+    public interface IWorksheets
     {
-        int Count { get; }
         IWorksheet this[int index] { get; }
     }
 
     public interface IWorksheet
     {
-        string Name { get; set; }
         void SetValue(int iRow, int iColumn, string value);
         void SetNumber(int iRow, int iColumn, double value);
     }
@@ -59,7 +55,6 @@ namespace Syncfusion.XlsIO
             public readonly List<Workbook> Books = new List<Workbook>();
 
             public IWorkbooks Workbooks => this;
-            public int Count => Books.Count;
             public IWorkbook this[int index] => Books[index];
 
             public IWorkbook Create(int worksheetsQuantity)
@@ -72,9 +67,6 @@ namespace Syncfusion.XlsIO
                 Books.Add(workbook);
                 return workbook;
             }
-
-            public IEnumerator<IWorkbook> GetEnumerator() => Books.GetEnumerator();
-            IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         }
 
         private sealed class Workbook : IWorkbook, IWorksheets
@@ -89,7 +81,6 @@ namespace Syncfusion.XlsIO
             }
 
             public IWorksheets Worksheets => this;
-            public int Count => Book.Worksheets.Count;
             public IWorksheet this[int index] => new Worksheet(Book.Worksheet(index + 1));
 
             public void SaveAs(Stream stream) => Book.SaveAs(stream);
@@ -101,16 +92,6 @@ namespace Syncfusion.XlsIO
                     Book.Dispose();
                 }
             }
-
-            public IEnumerator<IWorksheet> GetEnumerator()
-            {
-                for (int i = 0; i < Count; i++)
-                {
-                    yield return this[i];
-                }
-            }
-
-            IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         }
 
         private sealed class Worksheet : IWorksheet
@@ -120,12 +101,6 @@ namespace Syncfusion.XlsIO
             public Worksheet(IXLWorksheet sheet)
             {
                 this.sheet = sheet;
-            }
-
-            public string Name
-            {
-                get => sheet.Name;
-                set => sheet.Name = value;
             }
 
             public void SetValue(int iRow, int iColumn, string value) => sheet.Cell(iRow, iColumn).SetValue(value);

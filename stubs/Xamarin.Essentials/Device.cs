@@ -7,8 +7,6 @@ namespace Xamarin.Essentials
     {
         private static string text;
 
-        public static bool HasText => !string.IsNullOrEmpty(text);
-
         public static Task SetTextAsync(string value)
         {
             text = value;
@@ -18,31 +16,22 @@ namespace Xamarin.Essentials
         public static Task<string> GetTextAsync() => Task.FromResult(text);
     }
 
-    public enum DisplayOrientation
-    {
-        Unknown,
-        Portrait,
-        Landscape
-    }
-
     public readonly struct DisplayInfo
     {
-        public DisplayInfo(double width, double height, double density, DisplayOrientation orientation)
+        public DisplayInfo(double width, double height, double density)
         {
             Width = width;
             Height = height;
             Density = density;
-            Orientation = orientation;
         }
 
         public double Width { get; }
         public double Height { get; }
         public double Density { get; }
-        public DisplayOrientation Orientation { get; }
     }
 
     public static class DeviceDisplay
     {
-        public static DisplayInfo MainDisplayInfo { get; } = new DisplayInfo(1080, 2340, 2.75, DisplayOrientation.Portrait);
+        public static DisplayInfo MainDisplayInfo { get; } = new DisplayInfo(1080, 2340, 2.75);
     }
 }

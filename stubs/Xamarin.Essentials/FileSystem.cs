@@ -29,8 +29,7 @@ namespace Xamarin.Essentials
         }
 
         public string FullPath { get; }
-        public string FileName { get; set; }
-        public string ContentType { get; set; }
+        public string FileName { get; }
 
         public Task<Stream> OpenReadAsync() => Task.FromResult<Stream>(File.OpenRead(FullPath));
     }
@@ -39,11 +38,6 @@ namespace Xamarin.Essentials
     {
         public ReadOnlyFile(string fullPath) : base(fullPath)
         {
-        }
-
-        public ReadOnlyFile(string fullPath, string contentType) : base(fullPath)
-        {
-            ContentType = contentType;
         }
     }
 

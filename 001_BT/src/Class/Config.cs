@@ -18,5 +18,15 @@ namespace BT.Class
         public static int DefaultBroadcastInterval { get; set; } = 1024;
 
         public static sbyte DefaultBroadcastDataProtocol { get; set; }
+
+        /// <summary>
+        /// Debug mode: the main screen's debug panel and exports, the sensor's Log tab, the BLE log uploads.
+        /// </summary>
+        public static bool IsDebug { get; set; }
+
+        /// <summary>
+        /// The BLE log web service's URL; null for the one in WebServiceViewModel.
+        /// </summary>
+        public static string ServerUrl { get; set; }
     }
 }

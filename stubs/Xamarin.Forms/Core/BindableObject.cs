@@ -34,7 +34,7 @@ namespace Xamarin.Forms
     public sealed class BindableProperty
     {
         BindableProperty(string name, Type returnType, Type declaringType, object defaultValue, BindingMode mode, bool attached,
-            BindingPropertyChangedDelegate propertyChanged, CreateDefaultValueDelegate defaultValueCreator)
+            BindingPropertyChangedDelegate propertyChanged)
         {
             PropertyName = name;
             ReturnType = returnType ?? typeof(object);
@@ -43,7 +43,6 @@ namespace Xamarin.Forms
             DefaultBindingMode = mode == BindingMode.Default ? BindingMode.OneWay : mode;
             IsAttached = attached;
             PropertyChanged = propertyChanged;
-            DefaultValueCreator = defaultValueCreator;
         }
 
         public string PropertyName { get; }
@@ -53,19 +52,18 @@ namespace Xamarin.Forms
         public BindingMode DefaultBindingMode { get; }
         internal bool IsAttached { get; }
         internal BindingPropertyChangedDelegate PropertyChanged { get; }
-        internal CreateDefaultValueDelegate DefaultValueCreator { get; }
 
         public static BindableProperty Create(string propertyName, Type returnType, Type declaringType, object defaultValue = null,
             BindingMode defaultBindingMode = BindingMode.OneWay, ValidateValueDelegate validateValue = null,
             BindingPropertyChangedDelegate propertyChanged = null, BindingPropertyChangingDelegate propertyChanging = null,
             CoerceValueDelegate coerceValue = null, CreateDefaultValueDelegate defaultValueCreator = null)
-            => new BindableProperty(propertyName, returnType, declaringType, defaultValue, defaultBindingMode, false, propertyChanged, defaultValueCreator);
+            => new BindableProperty(propertyName, returnType, declaringType, defaultValue, defaultBindingMode, false, propertyChanged);
 
         public static BindableProperty CreateAttached(string propertyName, Type returnType, Type declaringType, object defaultValue,
             BindingMode defaultBindingMode = BindingMode.OneWay, ValidateValueDelegate validateValue = null,
             BindingPropertyChangedDelegate propertyChanged = null, BindingPropertyChangingDelegate propertyChanging = null,
             CoerceValueDelegate coerceValue = null, CreateDefaultValueDelegate defaultValueCreator = null)
-            => new BindableProperty(propertyName, returnType, declaringType, defaultValue, defaultBindingMode, true, propertyChanged, defaultValueCreator);
+            => new BindableProperty(propertyName, returnType, declaringType, defaultValue, defaultBindingMode, true, propertyChanged);
 
         /// <summary>The token declared as a public static field "{name}Property" on the type or a base, else null.</summary>
         internal static BindableProperty Find(Type type, string name)
@@ -93,7 +91,6 @@ namespace Xamarin.Forms
         bool bindingContextIsOwn;
 
         public event PropertyChangedEventHandler PropertyChanged;
-        public event PropertyChangingEventHandler PropertyChanging;
         public event EventHandler BindingContextChanged;
 
         public object BindingContext
@@ -132,9 +129,6 @@ namespace Xamarin.Forms
         protected virtual void OnPropertyChanged([CallerMemberName] string propertyName = null)
             => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 
-        protected virtual void OnPropertyChanging([CallerMemberName] string propertyName = null)
-            => PropertyChanging?.Invoke(this, new PropertyChangingEventArgs(propertyName));
-
         public object GetValue(BindableProperty property)
         {
             if (property == BindingContextProperty)
@@ -147,7 +141,7 @@ namespace Xamarin.Forms
                 if (values.TryGetValue(property, out object value))
                     return value;
             }
-            return property.DefaultValueCreator != null ? property.DefaultValueCreator(this) : property.DefaultValue;
+            return property.DefaultValue;
         }
 
         public void SetValue(BindableProperty property, object value)
@@ -173,33 +167,13 @@ namespace Xamarin.Forms
                 property.PropertyChanged(this, old, value);
         }
 
-        public void ClearValue(BindableProperty property)
-        {
-            lock (values)
-                values.Remove(property);
-        }
-
-        public bool IsSet(BindableProperty property)
-        {
-            lock (values)
-                return values.ContainsKey(property);
-        }
-
         public void SetBinding(BindableProperty targetProperty, BindingBase binding)
         {
-            RemoveBinding(targetProperty);
+            if (bindings.TryGetValue(targetProperty, out BindingExpression old))
+                old.Detach();
             var expression = new BindingExpression(this, targetProperty, (Binding)binding);
             bindings[targetProperty] = expression;
             expression.Apply();
-        }
-
-        public void RemoveBinding(BindableProperty property)
-        {
-            if (bindings.TryGetValue(property, out BindingExpression expression))
-            {
-                expression.Detach();
-                bindings.Remove(property);
-            }
         }
 
         /// <summary>Stand-in: the bound properties and their paths (the text platform names controls by them).</summary>
@@ -229,8 +203,6 @@ namespace Xamarin.Forms
     {
         public BindingMode Mode { get; set; }
         public string StringFormat { get; set; }
-        public object FallbackValue { get; set; }
-        public object TargetNullValue { get; set; }
     }
 
     public sealed class Binding : BindingBase
@@ -305,7 +277,7 @@ namespace Xamarin.Forms
             {
                 if (current == null)
                 {
-                    SetTarget(Binding.FallbackValue ?? property.DefaultValue, false);
+                    SetTarget(property.DefaultValue, false);
                     return;
                 }
                 Listen(current, parts[i]);
@@ -329,8 +301,6 @@ namespace Xamarin.Forms
             {
                 if (Binding.Converter != null)
                     value = Binding.Converter.Convert(value, TargetType, Binding.ConverterParameter, CultureInfo.CurrentCulture);
-                if (value == null && Binding.TargetNullValue != null)
-                    value = Binding.TargetNullValue;
                 if (!string.IsNullOrEmpty(Binding.StringFormat))
                     value = string.Format(CultureInfo.CurrentCulture, Binding.StringFormat, value);
             }

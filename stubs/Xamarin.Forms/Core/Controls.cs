@@ -21,14 +21,6 @@ namespace Xamarin.Forms
         Italic = 2
     }
 
-    [Flags]
-    public enum TextDecorations
-    {
-        None = 0,
-        Underline = 1,
-        Strikethrough = 2
-    }
-
     public enum LineBreakMode
     {
         NoWrap,
@@ -57,8 +49,6 @@ namespace Xamarin.Forms
     public class Label : View
     {
         public static readonly BindableProperty TextProperty = BindableProperty.Create(nameof(Text), typeof(string), typeof(Label));
-        public static readonly BindableProperty TextColorProperty = BindableProperty.Create(nameof(TextColor), typeof(Color), typeof(Label), Color.Default);
-        public static readonly BindableProperty FormattedTextProperty = BindableProperty.Create(nameof(FormattedText), typeof(FormattedString), typeof(Label));
 
         FormattedString formattedText;
 
@@ -70,8 +60,6 @@ namespace Xamarin.Forms
         public TextAlignment HorizontalTextAlignment { get; set; }
         public TextAlignment VerticalTextAlignment { get; set; }
         public LineBreakMode LineBreakMode { get; set; } = LineBreakMode.WordWrap;
-        public TextDecorations TextDecorations { get; set; }
-        public int MaxLines { get; set; } = -1;
         public double LineHeight { get; set; } = -1;
         public Thickness Padding { get; set; }
 
@@ -109,7 +97,6 @@ namespace Xamarin.Forms
     public class Span : Element
     {
         public static readonly BindableProperty TextProperty = BindableProperty.Create(nameof(Text), typeof(string), typeof(Span));
-        public static readonly BindableProperty TextColorProperty = BindableProperty.Create(nameof(TextColor), typeof(Color), typeof(Span), Color.Default);
 
         public string Text { get; set; }
         public Color TextColor { get; set; } = Color.Default;
@@ -117,17 +104,11 @@ namespace Xamarin.Forms
         public double FontSize { get; set; } = 14;
         public string FontFamily { get; set; }
         public FontAttributes FontAttributes { get; set; }
-        public TextDecorations TextDecorations { get; set; }
-        public double LineHeight { get; set; } = -1;
-        public Style Style { get; set; }
     }
 
     public class Button : View
     {
         public static readonly BindableProperty TextProperty = BindableProperty.Create(nameof(Text), typeof(string), typeof(Button));
-        public static readonly BindableProperty TextColorProperty = BindableProperty.Create(nameof(TextColor), typeof(Color), typeof(Button), Color.Default);
-        public static readonly BindableProperty CommandProperty = BindableProperty.Create(nameof(Command), typeof(ICommand), typeof(Button));
-        public static readonly BindableProperty CommandParameterProperty = BindableProperty.Create(nameof(CommandParameter), typeof(object), typeof(Button));
 
         public string Text { get; set; }
         public Color TextColor { get; set; } = Color.Default;
@@ -143,8 +124,6 @@ namespace Xamarin.Forms
         public object CommandParameter { get; set; }
 
         public event EventHandler Clicked;
-        public event EventHandler Pressed;
-        public event EventHandler Released;
 
         public void SendClicked()
         {
@@ -152,9 +131,6 @@ namespace Xamarin.Forms
                 Command.Execute(CommandParameter);
             Clicked?.Invoke(this, EventArgs.Empty);
         }
-
-        public void SendPressed() => Pressed?.Invoke(this, EventArgs.Empty);
-        public void SendReleased() => Released?.Invoke(this, EventArgs.Empty);
     }
 
     [Flags]
@@ -180,8 +156,6 @@ namespace Xamarin.Forms
         public static Keyboard Telephone { get; } = new Keyboard();
         public static Keyboard Email { get; } = new Keyboard();
         public static Keyboard Url { get; } = new Keyboard();
-
-        public static Keyboard Create(KeyboardFlags flags) => new Keyboard();
     }
 
     public class TextChangedEventArgs : EventArgs
@@ -199,16 +173,12 @@ namespace Xamarin.Forms
     public class InputView : View
     {
         public Keyboard Keyboard { get; set; } = Keyboard.Default;
-        public int MaxLength { get; set; } = int.MaxValue;
         public bool IsReadOnly { get; set; }
-        public bool IsSpellCheckEnabled { get; set; } = true;
     }
 
     public class Entry : InputView
     {
         public static readonly BindableProperty TextProperty = BindableProperty.Create(nameof(Text), typeof(string), typeof(Entry), null, BindingMode.TwoWay);
-        public static readonly BindableProperty PlaceholderProperty = BindableProperty.Create(nameof(Placeholder), typeof(string), typeof(Entry));
-        public static readonly BindableProperty TextColorProperty = BindableProperty.Create(nameof(TextColor), typeof(Color), typeof(Entry), Color.Default);
 
         string text;
 
@@ -227,7 +197,6 @@ namespace Xamarin.Forms
         }
 
         public string Placeholder { get; set; }
-        public Color PlaceholderColor { get; set; } = Color.Default;
         public Color TextColor { get; set; } = Color.Default;
         public bool IsPassword { get; set; }
         public double FontSize { get; set; } = 14;
@@ -237,9 +206,6 @@ namespace Xamarin.Forms
         public TextAlignment VerticalTextAlignment { get; set; }
 
         public event EventHandler<TextChangedEventArgs> TextChanged;
-        public event EventHandler Completed;
-
-        public void SendCompleted() => Completed?.Invoke(this, EventArgs.Empty);
     }
 
     public class ToggledEventArgs : EventArgs
@@ -279,8 +245,6 @@ namespace Xamarin.Forms
 
     public class BoxView : View
     {
-        public static readonly BindableProperty ColorProperty = BindableProperty.Create(nameof(Color), typeof(Color), typeof(BoxView), Color.Default);
-
         public Color Color { get; set; } = Color.Default;
     }
 
@@ -293,8 +257,6 @@ namespace Xamarin.Forms
 
     public class Image : View
     {
-        public static readonly BindableProperty SourceProperty = BindableProperty.Create(nameof(Source), typeof(ImageSource), typeof(Image));
-
         public ImageSource Source { get; set; }
         public Aspect Aspect { get; set; }
         public bool IsOpaque { get; set; }

@@ -29,12 +29,8 @@ namespace Xamarin.Forms
             }
         }
 
-        public Element RealParent => parent;
         public string StyleId { get; set; }
         public string ClassId { get; set; }
-        public string AutomationId { get; set; }
-        public Guid Id { get; } = Guid.NewGuid();
-        public IList<Effect> Effects { get; } = new List<Effect>();
 
         /// <summary>Stand-in member: the children the tree walk (binding context, names, the text platform) goes through.</summary>
         public virtual IEnumerable<Element> LogicalChildren => Enumerable.Empty<Element>();
@@ -53,14 +49,6 @@ namespace Xamarin.Forms
         {
         }
 
-        protected internal virtual void OnChildAdded(Element child)
-        {
-        }
-
-        protected internal virtual void OnChildRemoved(Element child)
-        {
-        }
-
         protected override void OnBindingContextChanged()
         {
             foreach (Element child in LogicalChildren.ToList())
@@ -75,7 +63,7 @@ namespace Xamarin.Forms
     }
 
     /// <summary>A collection of child elements that makes its owner their parent.</summary>
-    public class ElementCollection<T> : ObservableCollection<T>
+    internal sealed class ElementCollection<T> : ObservableCollection<T>
     {
         readonly Element owner;
 
@@ -114,42 +102,20 @@ namespace Xamarin.Forms
         void Adopt(T item)
         {
             if (item is Element element)
-            {
                 element.Parent = owner;
-                owner.OnChildAdded(element);
-            }
         }
 
         void Release(T item)
         {
             if (item is Element element && element.Parent == owner)
-            {
                 element.Parent = null;
-                owner.OnChildRemoved(element);
-            }
         }
-    }
-
-    public class FocusEventArgs : EventArgs
-    {
-        public FocusEventArgs(VisualElement visualElement, bool isFocused)
-        {
-            VisualElement = visualElement;
-            IsFocused = isFocused;
-        }
-
-        public VisualElement VisualElement { get; }
-        public bool IsFocused { get; }
     }
 
     public class VisualElement : Element
     {
         public static readonly BindableProperty IsVisibleProperty = BindableProperty.Create(nameof(IsVisible), typeof(bool), typeof(VisualElement), true);
-        public static readonly BindableProperty IsEnabledProperty = BindableProperty.Create(nameof(IsEnabled), typeof(bool), typeof(VisualElement), true);
         public static readonly BindableProperty BackgroundColorProperty = BindableProperty.Create(nameof(BackgroundColor), typeof(Color), typeof(VisualElement), Color.Default);
-        public static readonly BindableProperty WidthRequestProperty = BindableProperty.Create(nameof(WidthRequest), typeof(double), typeof(VisualElement), -1d);
-        public static readonly BindableProperty HeightRequestProperty = BindableProperty.Create(nameof(HeightRequest), typeof(double), typeof(VisualElement), -1d);
-        public static readonly BindableProperty OpacityProperty = BindableProperty.Create(nameof(Opacity), typeof(double), typeof(VisualElement), 1d);
 
         ResourceDictionary resources;
 
@@ -167,8 +133,6 @@ namespace Xamarin.Forms
         public double TranslationY { get; set; }
         public double Rotation { get; set; }
         public double Scale { get; set; } = 1;
-        public double AnchorX { get; set; } = 0.5;
-        public double AnchorY { get; set; } = 0.5;
         public Style Style { get; set; }
         public double X => Bounds.X;
         public double Y => Bounds.Y;
@@ -188,28 +152,9 @@ namespace Xamarin.Forms
         /// <summary>The nearest NavigationPage above (or this one), else the application's main page's navigation.</summary>
         public INavigation Navigation => NavigationPage.For(this);
 
-        public event EventHandler<FocusEventArgs> Focused;
-        public event EventHandler<FocusEventArgs> Unfocused;
-        public event EventHandler SizeChanged;
+        public bool Focus() => IsFocused = true;
 
-        public bool Focus()
-        {
-            IsFocused = true;
-            Focused?.Invoke(this, new FocusEventArgs(this, true));
-            return true;
-        }
-
-        public void Unfocus()
-        {
-            IsFocused = false;
-            Unfocused?.Invoke(this, new FocusEventArgs(this, false));
-        }
-
-        public void Layout(Rectangle bounds)
-        {
-            Bounds = bounds;
-            SizeChanged?.Invoke(this, EventArgs.Empty);
-        }
+        public void Layout(Rectangle bounds) => Bounds = bounds;
     }
 
     public class View : VisualElement
@@ -265,12 +210,8 @@ namespace Xamarin.Forms
 
     public sealed class TapGestureRecognizer : GestureRecognizer
     {
-        public static readonly BindableProperty CommandProperty = BindableProperty.Create(nameof(Command), typeof(ICommand), typeof(TapGestureRecognizer));
-        public static readonly BindableProperty CommandParameterProperty = BindableProperty.Create(nameof(CommandParameter), typeof(object), typeof(TapGestureRecognizer));
-
         public ICommand Command { get; set; }
         public object CommandParameter { get; set; }
-        public int NumberOfTapsRequired { get; set; } = 1;
 
         public event EventHandler Tapped;
 
@@ -278,24 +219,12 @@ namespace Xamarin.Forms
         {
             if (Command != null && Command.CanExecute(CommandParameter))
                 Command.Execute(CommandParameter);
-            Tapped?.Invoke(sender, new TappedEventArgs(CommandParameter));
+            Tapped?.Invoke(sender, EventArgs.Empty);
         }
-    }
-
-    public class TappedEventArgs : EventArgs
-    {
-        public TappedEventArgs(object parameter)
-        {
-            Parameter = parameter;
-        }
-
-        public object Parameter { get; }
     }
 
     public abstract class Effect
     {
-        public Element Element { get; internal set; }
-        public bool IsAttached { get; internal set; }
         public string ResolveId { get; internal set; }
     }
 

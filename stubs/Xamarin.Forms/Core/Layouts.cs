@@ -8,19 +8,7 @@ namespace Xamarin.Forms
 {
     public abstract class Layout : View
     {
-        public static readonly BindableProperty PaddingProperty = BindableProperty.Create(nameof(Padding), typeof(Thickness), typeof(Layout), default(Thickness));
-
         public Thickness Padding { get; set; }
-        public bool IsClippedToBounds { get; set; }
-        public bool CascadeInputTransparent { get; set; } = true;
-
-        public void ForceLayout()
-        {
-        }
-
-        protected virtual void LayoutChildren(double x, double y, double width, double height)
-        {
-        }
     }
 
     [ContentProperty("Children")]
@@ -194,31 +182,16 @@ namespace Xamarin.Forms
         End
     }
 
-    public class ScrolledEventArgs : System.EventArgs
-    {
-        public ScrolledEventArgs(double x, double y)
-        {
-            ScrollX = x;
-            ScrollY = y;
-        }
-
-        public double ScrollX { get; }
-        public double ScrollY { get; }
-    }
-
     public class ScrollView : ContentView
     {
         public ScrollOrientation Orientation { get; set; }
         public double ScrollX { get; private set; }
         public double ScrollY { get; private set; }
 
-        public event System.EventHandler<ScrolledEventArgs> Scrolled;
-
         public Task ScrollToAsync(double x, double y, bool animated)
         {
             ScrollX = x;
             ScrollY = y;
-            Scrolled?.Invoke(this, new ScrolledEventArgs(x, y));
             return Task.CompletedTask;
         }
 

@@ -98,24 +98,11 @@ namespace Xamarin.Forms
         Task PushModalAsync(Page page, bool animated);
         Task<Page> PopModalAsync();
         Task<Page> PopModalAsync(bool animated);
-        void InsertPageBefore(Page page, Page before);
-        void RemovePage(Page page);
-    }
-
-    public class NavigationEventArgs : EventArgs
-    {
-        public NavigationEventArgs(Page page)
-        {
-            Page = page;
-        }
-
-        public Page Page { get; }
     }
 
     public class NavigationPage : Page, INavigation
     {
         public static readonly BindableProperty HasNavigationBarProperty = BindableProperty.CreateAttached("HasNavigationBar", typeof(bool), typeof(NavigationPage), true);
-        public static readonly BindableProperty HasBackButtonProperty = BindableProperty.CreateAttached("HasBackButton", typeof(bool), typeof(NavigationPage), true);
 
         readonly List<Page> stack = new List<Page>();
         readonly List<Page> modals = new List<Page>();
@@ -139,14 +126,8 @@ namespace Xamarin.Forms
         internal override Page ShownChild => Locked(() => modals.LastOrDefault() ?? stack.LastOrDefault());
         public override IEnumerable<Element> LogicalChildren => Locked(() => stack.Concat(modals).ToList());
 
-        public event EventHandler<NavigationEventArgs> Pushed;
-        public event EventHandler<NavigationEventArgs> Popped;
-        public event EventHandler<NavigationEventArgs> PoppedToRoot;
-
         public static bool GetHasNavigationBar(BindableObject page) => (bool)page.GetValue(HasNavigationBarProperty);
         public static void SetHasNavigationBar(BindableObject page, bool value) => page.SetValue(HasNavigationBarProperty, value);
-        public static bool GetHasBackButton(Page page) => (bool)page.GetValue(HasBackButtonProperty);
-        public static void SetHasBackButton(Page page, bool value) => page.SetValue(HasBackButtonProperty, value);
 
         public Task PushAsync(Page page) => PushAsync(page, true);
 
@@ -159,7 +140,6 @@ namespace Xamarin.Forms
             page.Parent = this;
             if (HasAppeared)
                 ShownChild?.SendAppearing();
-            Pushed?.Invoke(this, new NavigationEventArgs(page));
         });
 
         public Task<Page> PopAsync() => PopAsync(true);
@@ -175,7 +155,6 @@ namespace Xamarin.Forms
             top.Parent = null;
             if (HasAppeared)
                 ShownChild?.SendAppearing();
-            Popped?.Invoke(this, new NavigationEventArgs(top));
             return top;
         });
 
@@ -192,7 +171,6 @@ namespace Xamarin.Forms
             popped.ForEach(p => p.Parent = null);
             if (HasAppeared)
                 ShownChild?.SendAppearing();
-            PoppedToRoot?.Invoke(this, new NavigationEventArgs(RootPage));
         });
 
         public Task PushModalAsync(Page page) => PushModalAsync(page, true);
@@ -221,23 +199,6 @@ namespace Xamarin.Forms
                 ShownChild?.SendAppearing();
             return top;
         });
-
-        public void InsertPageBefore(Page page, Page before)
-        {
-            Locked(() => stack.Insert(stack.IndexOf(before), page));
-            page.Parent = this;
-        }
-
-        public void RemovePage(Page page)
-        {
-            if (page == CurrentPage)
-            {
-                PopAsync();
-                return;
-            }
-            Locked(() => stack.Remove(page));
-            page.Parent = null;
-        }
 
         protected override bool OnBackButtonPressed()
         {
@@ -296,8 +257,6 @@ namespace Xamarin.Forms
             public Task PushModalAsync(Page page, bool animated) => Fail<object>();
             public Task<Page> PopModalAsync() => Fail<Page>();
             public Task<Page> PopModalAsync(bool animated) => Fail<Page>();
-            public void InsertPageBefore(Page page, Page before) => Fail<object>();
-            public void RemovePage(Page page) => Fail<object>();
 
             static Task<T> Fail<T>() => throw new InvalidOperationException("Navigation is not supported without a NavigationPage, please use a NavigationPage.");
         }
@@ -356,7 +315,6 @@ namespace Xamarin.Forms
         public Color BarBackgroundColor { get; set; } = Color.Default;
         public Color BarTextColor { get; set; } = Color.Default;
         public Color SelectedTabColor { get; set; } = Color.Default;
-        public Color UnselectedTabColor { get; set; } = Color.Default;
 
         public IPlatformElementConfiguration<T, TabbedPage> On<T>() where T : IConfigPlatform
             => new PlatformElementConfiguration<T, TabbedPage>(this);
@@ -432,14 +390,6 @@ namespace Xamarin.Forms
         public override IEnumerable<Element> LogicalChildren => mainPage == null ? Enumerable.Empty<Element>() : new Element[] { mainPage };
 
         protected virtual void OnStart()
-        {
-        }
-
-        protected virtual void OnSleep()
-        {
-        }
-
-        protected virtual void OnResume()
         {
         }
 

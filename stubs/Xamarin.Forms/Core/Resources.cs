@@ -93,11 +93,6 @@ namespace Xamarin.Forms
         }
 
         public Type TargetType { get; }
-        public Style BasedOn { get; set; }
-        public string BaseResourceKey { get; set; }
-        public bool ApplyToDerivedTypes { get; set; }
-        public bool CanCascade { get; set; }
-        public IList<string> Class { get; set; }
         public IList<Setter> Setters { get; } = new List<Setter>();
     }
 
@@ -106,7 +101,6 @@ namespace Xamarin.Forms
     {
         public BindableProperty Property { get; set; }
         public object Value { get; set; }
-        public string TargetName { get; set; }
     }
 
     public static class VisualStateManager
@@ -116,8 +110,6 @@ namespace Xamarin.Forms
         public static IList<VisualStateGroup> GetVisualStateGroups(VisualElement visualElement) => (IList<VisualStateGroup>)visualElement.GetValue(VisualStateGroupsProperty);
 
         public static void SetVisualStateGroups(VisualElement visualElement, VisualStateGroupList value) => visualElement.SetValue(VisualStateGroupsProperty, value);
-
-        public static bool GoToState(VisualElement visualElement, string name) => GetVisualStateGroups(visualElement)?.Any(g => g.States.Any(s => s.Name == name)) == true;
     }
 
     public class VisualStateGroupList : List<VisualStateGroup>
@@ -179,23 +171,10 @@ namespace Xamarin.Forms
         public object Value { get; set; }
     }
 
-    public enum TargetIdiom
-    {
-        Unsupported,
-        Phone,
-        Tablet,
-        Desktop,
-        TV,
-        Watch
-    }
-
     public class OnIdiom<T>
     {
         public T Phone { get; set; }
         public T Tablet { get; set; }
-        public T Desktop { get; set; }
-        public T TV { get; set; }
-        public T Watch { get; set; }
 
         public static implicit operator T(OnIdiom<T> onIdiom) => onIdiom.Phone;
     }

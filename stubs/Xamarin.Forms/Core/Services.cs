@@ -15,7 +15,6 @@ namespace Xamarin.Forms
         public const string UWP = "UWP";
 
         public static string RuntimePlatform => Android;
-        public static TargetIdiom Idiom => TargetIdiom.Phone;
 
         /// <summary>True off the platform's main loop (false when no platform runs).</summary>
         public static bool IsInvokeRequired => TextPlatform.IsInvokeRequired;
@@ -129,12 +128,6 @@ namespace Xamarin.Forms
         {
             lock (registered)
                 registered.Insert(0, typeof(TImpl));
-        }
-
-        public static void RegisterSingleton<T>(T instance) where T : class
-        {
-            lock (registered)
-                instances[typeof(T)] = instance;
         }
 
         /// <summary>Stand-in: forgets registrations, instances and the scan (a new app starts).</summary>

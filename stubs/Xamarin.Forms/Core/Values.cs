@@ -35,7 +35,6 @@ namespace Xamarin.Forms
         public bool IsDefault { get; }
 
         public static Color Default => new Color(true);
-        public static Color Accent => FromHex("#FF3498DB");
         public static Color Transparent => new Color(1, 1, 1, 0);
         public static Color Black => FromHex("#000000");
         public static Color White => FromHex("#FFFFFF");
@@ -44,32 +43,10 @@ namespace Xamarin.Forms
         public static Color Blue => FromHex("#0000FF");
         public static Color Yellow => FromHex("#FFFF00");
         public static Color Orange => FromHex("#FFA500");
-        public static Color Purple => FromHex("#800080");
-        public static Color Pink => FromHex("#FFC0CB");
-        public static Color Brown => FromHex("#A52A2A");
         public static Color Gray => FromHex("#808080");
         public static Color LightGray => FromHex("#D3D3D3");
-        public static Color DarkGray => FromHex("#A9A9A9");
-        public static Color Silver => FromHex("#C0C0C0");
-        public static Color Navy => FromHex("#000080");
-        public static Color DarkBlue => FromHex("#00008B");
-        public static Color LightBlue => FromHex("#ADD8E6");
-        public static Color SkyBlue => FromHex("#87CEEB");
-        public static Color Cyan => FromHex("#00FFFF");
-        public static Color Teal => FromHex("#008080");
-        public static Color Lime => FromHex("#00FF00");
-        public static Color LightGreen => FromHex("#90EE90");
-        public static Color DarkGreen => FromHex("#006400");
-        public static Color DarkRed => FromHex("#8B0000");
-        public static Color Maroon => FromHex("#800000");
-        public static Color Magenta => FromHex("#FF00FF");
-        public static Color Gold => FromHex("#FFD700");
-        public static Color WhiteSmoke => FromHex("#F5F5F5");
 
-        public static Color FromRgb(int r, int g, int b) => new Color(r / 255.0, g / 255.0, b / 255.0);
         public static Color FromRgba(int r, int g, int b, int a) => new Color(r / 255.0, g / 255.0, b / 255.0, a / 255.0);
-        public static Color FromRgb(double r, double g, double b) => new Color(r, g, b);
-        public static Color FromRgba(double r, double g, double b, double a) => new Color(r, g, b, a);
 
         /// <summary>#RGB, #ARGB, #RRGGBB or #AARRGGBB (the # may be left out).</summary>
         public static Color FromHex(string hex)
@@ -89,8 +66,6 @@ namespace Xamarin.Forms
             int Byte(double v) => (int)Math.Round(v * 255);
             return A >= 1 ? $"#{Byte(R):X2}{Byte(G):X2}{Byte(B):X2}" : $"#{Byte(A):X2}{Byte(R):X2}{Byte(G):X2}{Byte(B):X2}";
         }
-
-        public Color MultiplyAlpha(double alpha) => new Color(R, G, B, A * alpha);
 
         static double Clamp(double v) => v < 0 ? 0 : v > 1 ? 1 : v;
 
@@ -195,15 +170,7 @@ namespace Xamarin.Forms
         public static readonly Easing Linear = new Easing(x => x);
         public static readonly Easing SinOut = new Easing(x => Math.Sin(x * Math.PI * 0.5));
         public static readonly Easing SinIn = new Easing(x => 1.0 - Math.Cos(x * Math.PI * 0.5));
-        public static readonly Easing SinInOut = new Easing(x => -Math.Cos(Math.PI * x) / 2.0 + 0.5);
-        public static readonly Easing CubicIn = new Easing(x => x * x * x);
-        public static readonly Easing CubicOut = new Easing(x => Math.Pow(x - 1.0, 3.0) + 1.0);
-        public static readonly Easing CubicInOut = new Easing(x => x < 0.5 ? Math.Pow(x * 2.0, 3.0) / 2.0 : (Math.Pow((x - 1) * 2.0, 3.0) + 2.0) / 2.0);
-        public static readonly Easing BounceOut = new Easing(x => 1 - Math.Abs(Math.Cos(x * Math.PI * 2) * (1 - x)));
-        public static readonly Easing BounceIn = new Easing(x => Math.Abs(Math.Cos((1 - x) * Math.PI * 2) * x));
         public static readonly Easing SpringIn = new Easing(x => x * x * ((1.70158 + 1) * x - 1.70158));
         public static readonly Easing SpringOut = new Easing(x => (x - 1) * (x - 1) * ((1.70158 + 1) * (x - 1) + 1.70158) + 1);
-
-        public static implicit operator Easing(Func<double, double> func) => new Easing(func);
     }
 }

@@ -53,5 +53,8 @@ namespace Xamarin.Forms.Platform.Text
 
         /// <summary>The text of the visible Labels, Spans and Buttons of a subtree, joined with " | " (for rows).</summary>
         public static string TextOf(Element element) => TextPlatform.TextOfCore(element);
+
+        /// <summary>A control's name on the screen and in commands: its x:Name (StyleId), else the path of one of its bindings.</summary>
+        public static string NameOf(Element element) => TextPlatform.NameOfCore(element);
     }
 }

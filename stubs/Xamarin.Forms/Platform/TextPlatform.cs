@@ -68,6 +68,8 @@ namespace Xamarin.Forms.Platform.Text
             Write(line);
         }
 
+        internal static string NameOfCore(Element element) => NameOf(element);
+
         internal static string TextOfCore(Element element) => string.Join(" | ", Visible(element).SelectMany(LinesOf));
 
         public static TextPlatform Start(Func<Application> createApp, TextWriter output = null)
@@ -324,10 +326,10 @@ namespace Xamarin.Forms.Platform.Text
                     lines.AddRange(control.Render() ?? Enumerable.Empty<string>());
                     break;
                 case Label label:
-                    lines.AddRange((LabelText(label) ?? "").Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0));
+                    lines.AddRange((LabelText(label) ?? "").Split('\n').Select(l => l.Trim()).Where(l => !IsIcon(l)));
                     break;
                 case Button button:
-                    lines.Add($"[ {button.Text} ]" + (button.IsEnabled ? "" : " (disabled)"));
+                    lines.Add($"[ {ButtonText(button)} ]" + (button.IsEnabled ? "" : " (disabled)"));
                     break;
                 case Entry entry:
                     string text = entry.IsPassword ? new string('*', entry.Text?.Length ?? 0) : entry.Text;
@@ -348,6 +350,11 @@ namespace Xamarin.Forms.Platform.Text
             }
             return lines;
         }
+
+        /// <summary>Empty, or only glyphs of an icon font (private use characters), which a text screen can't show.</summary>
+        static bool IsIcon(string text) => (text ?? "").All(c => char.IsWhiteSpace(c) || c >= '\uE000' && c <= '\uF8FF');
+
+        static string ButtonText(Button button) => IsIcon(button.Text) ? button.StyleId ?? "icon" : button.Text;
 
         static string LabelText(Label label) => label.FormattedText != null ? string.Concat(label.FormattedText.Spans.Select(s => s.Text)) : label.Text;
 
@@ -437,7 +444,7 @@ namespace Xamarin.Forms.Platform.Text
             {
                 if (element is Button button)
                 {
-                    targets.Add((button.Text, button.StyleId, () =>
+                    targets.Add((ButtonText(button), button.StyleId, () =>
                     {
                         if (!button.IsEnabled)
                             return $"The button \"{button.Text}\" is disabled.";

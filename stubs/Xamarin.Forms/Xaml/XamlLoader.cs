@@ -454,7 +454,10 @@ namespace Xamarin.Forms.Xaml
 
         object ParseMarkup(string s, ref int i, Type type, XElement element)
         {
-            int start = ++i;
+            i++;
+            while (i < s.Length && char.IsWhiteSpace(s[i]))
+                i++;
+            int start = i;
             while (i < s.Length && !char.IsWhiteSpace(s[i]) && s[i] != '}' && s[i] != ',')
                 i++;
             string name = s.Substring(start, i - start);
@@ -524,20 +527,8 @@ namespace Xamarin.Forms.Xaml
                     throw new Exception($"StaticResource not found for key {key}");
                 case "Binding":
                     var binding = new Binding((string)(named.TryGetValue("Path", out object path) ? path : positional.FirstOrDefault()) ?? ".");
-                    if (named.TryGetValue("Mode", out object mode))
-                        binding.Mode = (BindingMode)Enum.Parse(typeof(BindingMode), (string)mode, true);
-                    if (named.TryGetValue("Converter", out object converter))
-                        binding.Converter = (IValueConverter)converter;
-                    if (named.TryGetValue("ConverterParameter", out object parameter))
-                        binding.ConverterParameter = parameter;
-                    if (named.TryGetValue("StringFormat", out object format))
-                        binding.StringFormat = (string)format;
-                    if (named.TryGetValue("Source", out object source))
-                        binding.Source = source;
-                    if (named.TryGetValue("FallbackValue", out object fallback))
-                        binding.FallbackValue = fallback;
-                    if (named.TryGetValue("TargetNullValue", out object nullValue))
-                        binding.TargetNullValue = nullValue;
+                    foreach (KeyValuePair<string, object> argument in named.Where(a => a.Key != "Path"))
+                        Assign(binding, FindProperty(typeof(Binding), argument.Key) ?? throw new Exception($"Binding has no {argument.Key}"), argument.Value);
                     return binding;
                 case "OnPlatform":
                 case "OnIdiom":

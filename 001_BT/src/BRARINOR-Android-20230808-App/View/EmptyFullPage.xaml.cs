@@ -3,7 +3,6 @@ using Plugin.BLE.Abstractions.Contracts;
 using Rg.Plugins.Popup.Pages;
 using Rg.Plugins.Popup.Services;
 using Xamarin.Forms;
-using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
 using Xamarin.Forms.Xaml;
 using BT.Class;
 using Syncfusion.XlsIO;

@@ -1,5 +1,4 @@
 using System.Xml.Serialization;
-using Plugin.BLE.Abstractions.Extensions;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xamarin.Forms.Xaml;

@@ -366,7 +366,7 @@ namespace BT.ViewModels
 
                     HttpContent httpContent = new StringContent(jObject.ToString(), Encoding.UTF8, "application/json");
 
-                    using (HttpResponseMessage httpResponse = await httpClient.PostAsync(_serverServiceUrl, httpContent))
+                    using (HttpResponseMessage httpResponse = await httpClient.PostAsync(Config.ServerUrl ?? _serverServiceUrl, httpContent))
                     {
                         httpResponse.EnsureSuccessStatusCode();
                         service_d responseContent = JsonConvert.DeserializeObject<service_d>(await httpResponse.Content.ReadAsStringAsync());

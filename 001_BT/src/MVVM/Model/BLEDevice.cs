@@ -145,7 +145,7 @@ namespace BT.Class
 
         #region 首页
 
-        private bool is_debug = false;
+        private bool is_debug = Config.IsDebug;
         public bool IsDebug
         {
             get => is_debug;

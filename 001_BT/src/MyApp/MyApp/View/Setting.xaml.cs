@@ -1,5 +1,4 @@
 using BT.Class;
-using MvvmCross.Plugin.Messenger;
 using Plugin.BLE.Abstractions;
 using Plugin.BLE.Abstractions.Contracts;
 using Rg.Plugins.Popup.Services;
