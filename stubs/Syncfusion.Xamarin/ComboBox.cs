@@ -65,16 +65,10 @@ namespace Syncfusion.XForms.ComboBox
                 if (item != null)
                 {
                     Choose(item);
-                    return;
                 }
-                if (selectedItem != null)
+                else
                 {
-                    Choose(null);
-                }
-                if (!Equals(selectedValue, value))
-                {
-                    selectedValue = value;
-                    OnPropertyChanged();
+                    Set(null, value, -1);
                 }
             }
         }
@@ -88,16 +82,10 @@ namespace Syncfusion.XForms.ComboBox
                 if (value >= 0 && value < items.Count)
                 {
                     Choose(items[value]);
-                    return;
                 }
-                if (selectedItem != null)
+                else
                 {
-                    Choose(null);
-                }
-                if (selectedIndex != value)
-                {
-                    selectedIndex = value;
-                    OnPropertyChanged();
+                    Set(null, null, value);
                 }
             }
         }
@@ -121,25 +109,30 @@ namespace Syncfusion.XForms.ComboBox
 
         private string DisplayOf(object item) => item == null ? "" : StandIn.TextOf(StandIn.ValueOf(item, DisplayMemberPath));
 
-        private void Choose(object item)
+        private void Choose(object item) => Set(item, item == null ? null : ValueOf(item), item == null ? -1 : Items().IndexOf(item));
+
+        // Sets the three selections together, then tells of those that changed.
+        private void Set(object item, object value, int index)
         {
-            var items = Items();
-            int index = item == null ? -1 : items.IndexOf(item);
-            var value = item == null ? null : ValueOf(item);
+            var changed = new List<string>();
             if (!Equals(selectedItem, item))
             {
                 selectedItem = item;
-                OnPropertyChanged(nameof(SelectedItem));
+                changed.Add(nameof(SelectedItem));
             }
             if (!Equals(selectedValue, value))
             {
                 selectedValue = value;
-                OnPropertyChanged(nameof(SelectedValue));
+                changed.Add(nameof(SelectedValue));
             }
             if (selectedIndex != index)
             {
                 selectedIndex = index;
-                OnPropertyChanged(nameof(SelectedIndex));
+                changed.Add(nameof(SelectedIndex));
+            }
+            foreach (var name in changed)
+            {
+                OnPropertyChanged(name);
             }
         }
     }

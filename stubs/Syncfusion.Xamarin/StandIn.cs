@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Xamarin.Forms;
+using Xamarin.Forms.Platform.Text;
 
 namespace Syncfusion.SfDataGrid.XForms
 {
@@ -57,7 +58,7 @@ namespace Syncfusion.SfDataGrid.XForms
         // The line of a named control, as the text platform writes an Entry's or a Switch's.
         public static string Named(Element control, string value, string fallbackName = null)
         {
-            var name = control.StyleId ?? fallbackName;
+            var name = Interaction.NameOf(control) ?? fallbackName;
             return name == null ? value : name + ": " + value;
         }
 

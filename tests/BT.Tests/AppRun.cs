@@ -1,0 +1,47 @@
+// Starts the app as the host does: the simulated radio with the test's own devices, the app's settings, the App
+// on the text platform; then types commands and reads the screen.
+using System;
+using System.Linq;
+using BT.Class;
+using Plugin.BLE.Simulation;
+using Xamarin.Forms.Platform.Text;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BT.Tests
+{
+    public sealed class AppRun : IDisposable
+    {
+        public TextPlatform Platform { get; }
+
+        public AppRun(string devicesJson, bool debug = false, string server = null)
+        {
+            SimulatedRadio.LoadJson(devicesJson);
+            Config.IsDebug = debug;
+            Config.ServerUrl = server;
+            Platform = TextPlatform.Start(() => new App());
+        }
+
+        public T Device<T>(int index = 0) where T : SimulatedDevice => SimulatedRadio.Devices.OfType<T>().ElementAt(index);
+
+        public string Do(string command) => Platform.Execute(command);
+
+        /// <summary>Waits until the screen holds every text given and returns it; fails with the last screen.</summary>
+        public string WaitFor(params string[] texts)
+        {
+            string screen = null;
+            if (Platform.WaitFor(s => texts.All((screen = s).Contains), TimeSpan.FromSeconds(25)))
+                return screen;
+            Assert.Fail($"Waited for \"{string.Join("\", \"", texts)}\"; the screen:\n{Platform.Screen}");
+            return null;
+        }
+
+        public void Dispose()
+        {
+            Platform.Quit();
+            Config.IsDebug = false;
+            Config.ServerUrl = null;
+        }
+    }
+}
