@@ -37,6 +37,14 @@ namespace BT.Tests
             return null;
         }
 
+        /// <summary>Waits for the device's row on the list, taps it and waits for the texts of its first tab.</summary>
+        public string Connect(string row, params string[] tab)
+        {
+            WaitFor(row);
+            Do("tap " + row);
+            return WaitFor(tab);
+        }
+
         public void Dispose()
         {
             Platform.Quit();
