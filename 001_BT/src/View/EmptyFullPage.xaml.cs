@@ -138,6 +138,13 @@ namespace BT.View
                 }
               }
             }
+            device.otaUpdater.Send(device.OTAQueueCache, FindOTAPage());
+            while (device.OTAQueueCache.Count > 0)
+            {
+              byte[] ota_bytes = device.OTAQueueCache.Dequeue();
+              if (device.BleDevice.State == DeviceState.Connected && device.Characteristic != null)
+                await device.Characteristic.WriteAsync(ota_bytes);
+            }
           }
           catch (InvalidOperationException ioe)
           {
@@ -252,6 +259,10 @@ namespace BT.View
           });
 
 
+        }
+        else
+        {
+          device.otaUpdater.Receive(bytes, device.OTAQueueCache, FindOTAPage());
         }
       }
       catch (Exception ex)

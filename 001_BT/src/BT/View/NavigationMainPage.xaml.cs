@@ -38,6 +38,8 @@ namespace BT.View
                     if (bLEDevice.IsDebug)
                         Children.Add(GetNavigationPage(new LogPage(this.bLEDevice), "Log", "\uF5FC"));
 
+                    Children.Add(GetNavigationPage(new BootLoaderPage(this.bLEDevice), "Bootloader", "\uF093"));
+
                     break;
 
                 case BluetoothTypeEnum.BluetoothConfigurator:
