@@ -6,7 +6,7 @@ namespace BT.Class
 {
     /// <summary>
     /// The firmware upgrade of a sensor: the picked file and the handshake that enables the bootloader, then the file's
-    /// records one by one, each sent when the bootloader answered 77 to the one before and sent again when not answered in time.
+    /// records one by one, each sent when the bootloader answered 77 to the one before, and again when not answered in time.
     /// </summary>
     public class OtaUpdater
     {
