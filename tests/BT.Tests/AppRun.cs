@@ -3,6 +3,7 @@
 using System;
 using System.Linq;
 using BT.Class;
+using Plugin.BLE;
 using Plugin.BLE.Simulation;
 using Xamarin.Forms.Platform.Text;
 using Xunit;
@@ -48,6 +49,8 @@ namespace BT.Tests
         public void Dispose()
         {
             Platform.Quit();
+            // the app is gone (its page stopped its scan loop), and so is the scan it left running on the shared radio
+            CrossBluetoothLE.Current.Adapter.StopScanningForDevicesAsync().Wait();
             Config.IsDebug = false;
             Config.ServerUrl = null;
         }

@@ -24,6 +24,7 @@ namespace Xamarin.Forms.Platform.Text
         static FileRequest fileRequest;
 
         readonly MainLoop ownLoop;
+        Application app;
 
         TextPlatform(MainLoop loop)
         {
@@ -91,7 +92,7 @@ namespace Xamarin.Forms.Platform.Text
             {
                 try
                 {
-                    Application app = createApp();
+                    Application app = platform.app = createApp();
                     Application.Current = app;
                     app.IsShown = true;
                     app.MainPage?.SendAppearing();
@@ -185,6 +186,8 @@ namespace Xamarin.Forms.Platform.Text
 
         public void Quit()
         {
+            // the app goes away: its shown page disappears (and stops what it runs), then the loop ends
+            ownLoop.Post(_ => app?.MainPage?.SendDisappearing(), null);
             ownLoop.Stop();
             if (loop == ownLoop)
                 loop = null;
