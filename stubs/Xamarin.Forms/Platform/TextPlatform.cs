@@ -24,6 +24,7 @@ namespace Xamarin.Forms.Platform.Text
         static FileRequest fileRequest;
 
         readonly MainLoop ownLoop;
+        Application app;
 
         TextPlatform(MainLoop loop)
         {
@@ -91,7 +92,7 @@ namespace Xamarin.Forms.Platform.Text
             {
                 try
                 {
-                    Application app = createApp();
+                    Application app = platform.app = createApp();
                     Application.Current = app;
                     app.IsShown = true;
                     app.MainPage?.SendAppearing();
@@ -185,6 +186,8 @@ namespace Xamarin.Forms.Platform.Text
 
         public void Quit()
         {
+            // the app goes away: its shown page disappears (and stops what it runs), then the loop ends
+            ownLoop.Post(_ => app?.MainPage?.SendDisappearing(), null);
             ownLoop.Stop();
             if (loop == ownLoop)
                 loop = null;
@@ -354,7 +357,16 @@ namespace Xamarin.Forms.Platform.Text
         /// <summary>Empty, or only glyphs of an icon font (private use characters), which a text screen can't show.</summary>
         static bool IsIcon(string text) => (text ?? "").All(c => char.IsWhiteSpace(c) || c >= '\uE000' && c <= '\uF8FF');
 
-        static string ButtonText(Button button) => IsIcon(button.Text) ? button.StyleId ?? "icon" : button.Text;
+        static string ButtonText(Button button) => IsIcon(button.Text) ? button.StyleId ?? HandlerName(button) ?? "icon" : button.Text;
+
+        /// <summary>The Clicked handler's method name without "_Clicked" ("SortDevicesByFrequency_Clicked": "SortDevicesByFrequency"); null for a lambda.</summary>
+        static string HandlerName(Button button)
+        {
+            string name = button.ClickedHandlerName;
+            if (name == null || name.StartsWith("<"))
+                return null;
+            return name.EndsWith("_Clicked") ? name.Substring(0, name.Length - "_Clicked".Length) : name;
+        }
 
         static string LabelText(Label label) => label.FormattedText != null ? string.Concat(label.FormattedText.Spans.Select(s => s.Text)) : label.Text;
 
