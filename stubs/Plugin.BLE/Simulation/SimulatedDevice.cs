@@ -25,6 +25,7 @@ namespace Plugin.BLE.Simulation
         private DateTime _nextAdvertisement = DateTime.MinValue;
         private Task _answers = Task.CompletedTask;
         private int _link;
+        private bool _connectable = true;
 
         protected SimulatedDevice(string kind, ushort service, ushort first, CharacteristicPropertyType firstProperties,
             ushort second, CharacteristicPropertyType secondProperties)
@@ -47,7 +48,19 @@ namespace Plugin.BLE.Simulation
 
         public int Rssi { get; set; } = -60;
 
-        public bool Connectable { get; set; } = true;
+        // false: the device is out of reach: it never connects, and a link it has drops.
+        public bool Connectable
+        {
+            get => _connectable;
+            set
+            {
+                _connectable = value;
+                if (!value && State == DeviceState.Connected)
+                {
+                    SetState(DeviceState.Disconnected);
+                }
+            }
+        }
 
         // "AA:BB:CC:DD:EE:FF", most significant byte first.
         public string Mac { get; set; }

@@ -19,8 +19,10 @@ namespace BT.ViewModels
         public DateTime LastReadSensorTime { get; set; }= DateTime.MinValue;
         public byte AutoSetFull { get; set; }
         public byte AutocalibMode { get; set; }
-        public short MaxOutputFrequency { get; set; }
-        public short MinOutputFrequency { get; set; }
+        private short max_output_frequency;
+        public short MaxOutputFrequency { get { return max_output_frequency; } set { max_output_frequency = value; OnPropertyChanged(); } }
+        private short min_output_frequency;
+        public short MinOutputFrequency { get { return min_output_frequency; } set { min_output_frequency = value; OnPropertyChanged(); } }
         public bool SensorIsConnected { get; set; }
         public bool BluetoothIsConnected { get; set; }
 
@@ -52,7 +54,8 @@ namespace BT.ViewModels
             }
         }
 
-        public short Height { get; set; }
+        private short height;
+        public short Height { get { return height; } set { height = value; OnPropertyChanged(); } }
 
         private short level_nin { get; set; } = 0;
         public short LevelMin
