@@ -378,7 +378,7 @@ namespace BT.ViewModels
                     return new ReadCompletedParams
                     {
                         fuelPercent = this.HexToInt($"{hex.Substring(8, 2)}{hex.Substring(6, 2)}"),
-                        temperature = (Convert.ToInt16($"{hex.Substring(12, 2)}{hex.Substring(10, 2)}", 16)) / 100,
+                        temperature = (Convert.ToInt16($"{hex.Substring(12, 2)}{hex.Substring(10, 2)}", 16)) / 100f,
                         fullFrequency = this.HexToInt($"{hex.Substring(16, 2)}{hex.Substring(14, 2)}"),
                         emptyFrequency = this.HexToInt($"{hex.Substring(20, 2)}{hex.Substring(18, 2)}"),
                         frequency = this.HexToInt($"{hex.Substring(28, 2)}{hex.Substring(26, 2)}{hex.Substring(24, 2)}{hex.Substring(22, 2)}"),
