@@ -125,6 +125,9 @@ namespace Xamarin.Forms
 
         public event EventHandler Clicked;
 
+        // The first Clicked handler's method name: the text platform names an icon-only button by it.
+        internal string ClickedHandlerName => Clicked?.GetInvocationList()[0].Method.Name;
+
         public void SendClicked()
         {
             if (Command != null && Command.CanExecute(CommandParameter))

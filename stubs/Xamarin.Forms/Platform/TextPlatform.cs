@@ -354,7 +354,16 @@ namespace Xamarin.Forms.Platform.Text
         /// <summary>Empty, or only glyphs of an icon font (private use characters), which a text screen can't show.</summary>
         static bool IsIcon(string text) => (text ?? "").All(c => char.IsWhiteSpace(c) || c >= '\uE000' && c <= '\uF8FF');
 
-        static string ButtonText(Button button) => IsIcon(button.Text) ? button.StyleId ?? "icon" : button.Text;
+        static string ButtonText(Button button) => IsIcon(button.Text) ? button.StyleId ?? HandlerName(button) ?? "icon" : button.Text;
+
+        /// <summary>The Clicked handler's method name without "_Clicked" ("SortDevicesByFrequency_Clicked": "SortDevicesByFrequency"); null for a lambda.</summary>
+        static string HandlerName(Button button)
+        {
+            string name = button.ClickedHandlerName;
+            if (name == null || name.StartsWith("<"))
+                return null;
+            return name.EndsWith("_Clicked") ? name.Substring(0, name.Length - "_Clicked".Length) : name;
+        }
 
         static string LabelText(Label label) => label.FormattedText != null ? string.Concat(label.FormattedText.Spans.Select(s => s.Text)) : label.Text;
 
