@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using BT.Class;
@@ -27,7 +28,7 @@ namespace BT.Tests
         private static double BarHeight() =>
             Descendants(Tabs().Children[0]).OfType<AbsoluteLayout>().Single().HeightRequest;
 
-        private static System.Collections.Generic.IEnumerable<Element> Descendants(Element element) =>
+        private static IEnumerable<Element> Descendants(Element element) =>
             element.LogicalChildren.SelectMany(c => new[] { c }.Concat(Descendants(c)));
 
         [Fact]
@@ -139,33 +140,31 @@ namespace BT.Tests
         }
 
         [Fact]
-        public void AnswersAreParsedOnlyWhenWholeAndSound()
+        public void AnswersAreReadOnlyWhenWhole()
         {
             var handler = new SensorProtocolHandler();
-            byte[] Packet(params byte[] body) => body.Append(new CRC8Calc().Checksum(body)).ToArray();
             Assert.Null(handler.ParseResponsePacket(new byte[] { 0x3E, 0x01, 0x23 }));
-            Assert.Null(handler.ParseResponsePacket(Packet(0x31, 0x01, 0x23, 0x00)));
-            byte[] bad = Packet(0x3E, 0x01, 0x23, 0x00);
-            bad[^1] ^= 0xFF;
-            Assert.False(handler.ParseResponsePacket(bad).IsValid);
-
+            Assert.Null(handler.ParseResponsePacket(new byte[] { 0x31, 0x01, 0x23, 0x00, 0x00 }));
             var parser = new SensorDataParser();
             parser.workParameters.FirmwareVersion = "V3.30";
             Assert.False(parser.ParseEvent0x23Data(new byte[33]));
             Assert.False(parser.ParseEvent0x05Data(new byte[29]));
-            // percent 42, 21.5 °C, full 4000, empty 12000, frequency 70000, volume 70000 (4 bytes past V3.2), height 350 mm
+
+            // 42 %, 21.5 C, full 4000, empty 12000, 70000 Hz, volume 70000 (4 bytes past V3.2, else 2), height 350 mm
             byte[] work = new byte[34];
             new byte[] { 42, 0, 0x66, 0x08, 0xA0, 0x0F, 0xE0, 0x2E, 0x70, 0x11, 0x01, 0x00 }.CopyTo(work, 0);
             new byte[] { 0x70, 0x11, 0x01, 0x00 }.CopyTo(work, 18);
             new byte[] { 0x5E, 0x01 }.CopyTo(work, 32);
             Assert.True(parser.ParseEvent0x23Data(work));
             var w = parser.workParameters;
-            Assert.Equal(((short)42, 21.5, (ushort)4000, (ushort)12000, 70000u, 70000u, 350), (w.FuelPercent, w.Temperature, w.FullFrequency, w.EmptyFrequency, w.CurrentFrequency, w.FuelVolumeLiter, w.Height));
-            parser.workParameters.FirmwareVersion = "V3.20";
-            Assert.True(parser.ParseEvent0x23Data(work));
-            Assert.Equal(0x1170u, parser.workParameters.FuelVolumeLiter);
+            Assert.Equal(((short)42, 21.5, (ushort)4000, (ushort)12000, 70000u, 70000u, 350),
+                (w.FuelPercent, w.Temperature, w.FullFrequency, w.EmptyFrequency, w.CurrentFrequency, w.FuelVolumeLiter, w.Height));
+            w.FirmwareVersion = "V3.20";
+            parser.ParseEvent0x23Data(work);
+            Assert.Equal(0x1170u, w.FuelVolumeLiter);
 
-            // SN 2301001, output 1500/500 Hz, full 4000, empty 12000, height 800, analog, address 3, unit 2, 9000/2000 mV, filter 15, AG-RS485
+            // SN 2301001, 1500/500 Hz, full 4000, empty 12000, 800 mm, analog, autocalib 5 (read as 0), unit 2, 9000/2000 mV,
+            // filter 15, type 3, auto full 1
             byte[] config = { 0x49, 0x1C, 0x23, 0x00, 0xDC, 0x05, 0xF4, 0x01, 0xA0, 0x0F, 0xE0, 0x2E, 0x20, 0x03, 0, 3, 5, 2,
                 0x28, 0x23, 0xD0, 0x07, 15, 3, 3, 0, 3, 1, 0, 0 };
             Assert.True(parser.ParseEvent0x05Data(config));

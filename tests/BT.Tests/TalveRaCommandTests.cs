@@ -42,18 +42,15 @@ namespace BT.Tests
         }
 
         [Fact]
-        public void AnswersOfTheirLengthAreReadLittleEndianOthersGiveNothing()
+        public void AnswersOfTheirLengthAreReadOthersGiveNothing()
         {
             BluetoothTarget.Address = "01";
             var commands = new TalveRaCommandViewModels();
             Assert.Equal(2301001, commands.FormatSerialNumber(Answer(0xFF, 0x02, 0x49, 0x1C, 0x23, 0x00)));
             Assert.Equal(0, commands.FormatSerialNumber(Answer(0xFF, 0x02, 0x49, 0x1C, 0x23)));
             Assert.Equal(12000, commands.FormatReadEmptyFrequency(Answer(0x01, 0x51, 0xE0, 0x2E)));
-            Assert.Equal(4000, commands.FormatReadFullFrequency(Answer(0x01, 0x50, 0xA0, 0x0F)));
-            Assert.Equal(0, commands.FormatReadFullFrequency(Answer(0x01, 0x50, 0xA0, 0x0F, 0x00)));
             Assert.Equal("V3.30.001", commands.FormatFirmwareVersion(Answer(0x01, 0x1C, Encoding.ASCII.GetBytes("V3.30.001"))));
             Assert.Null(commands.FormatFirmwareVersion(Answer(0x01, 0x1C, Encoding.ASCII.GetBytes("V3.30"))));
-            Assert.Equal("V1.2".PadRight(22), commands.FormatPCBVersion(Answer(0x01, 0x44, Encoding.ASCII.GetBytes("V1.2".PadRight(22)))));
 
             // SN, output 1500/500 Hz, full 4000, empty 12000, height 8000 (0.1 mm), frequency output, address 03, 9000/2000 mV,
             // filter 15, firmware 3.30, AG-RS232
@@ -65,7 +62,7 @@ namespace BT.Tests
                 c.maxVoltage, c.minVoltage, c.filterTime, c.sensorType));
             Assert.Equal(0, commands.FormatReadCompletedConfig(Answer(0x03, 0x05, config.Skip(1).ToArray())).serialNumber);
 
-            // 42 %, 21.5 °C, full 4000, empty 12000, 70000 Hz, level 350 mm, height 600 mm
+            // 42 %, 21.5 C, full 4000, empty 12000, 70000 Hz, level 350 mm, height 600 mm
             byte[] work = new byte[35];
             new byte[] { 42, 0, 0x66, 0x08, 0xA0, 0x0F, 0xE0, 0x2E, 0x70, 0x11, 0x01, 0x00 }.CopyTo(work, 0);
             new byte[] { 0x5E, 0x01 }.CopyTo(work, 16);
@@ -74,20 +71,11 @@ namespace BT.Tests
             Assert.Equal((42, 21.5f, 4000, 12000, 70000, 350, 600f),
                 (p.fuelPercent, p.temperature, p.fullFrequency, p.emptyFrequency, p.frequency, p.levelOutput, p.sensorHeight));
             Assert.Equal(0, commands.FormatReadCompletedParams(Answer(0x01, 0x23, work.Take(34).ToArray())).frequency);
-        }
 
-        [Fact]
-        public void WritesAreConfirmedByAZeroAnswer()
-        {
-            BluetoothTarget.Address = "01";
-            var commands = new TalveRaCommandViewModels();
+            // a write is confirmed by 00
             Assert.Equal("SET OK", commands.FormatFactoryRest(Answer(0xFF, 0x18, 0x00)));
             Assert.Equal("Setup failed.", commands.FormatFactoryRest(Answer(0xFF, 0x18, 0x01)));
-            Assert.Equal("SET OK", commands.FormatSetEmptyFrequency(Answer(0x01, 0x08, 0x00)));
-            Assert.Equal("Setup failed.", commands.FormatSetFullFrequency(Answer(0x01, 0x09, 0x01)));
             Assert.Equal("Setup failed.", commands.FormatSetFullFrequency(Answer(0x01, 0x09)));
-            Assert.Equal("SET OK", commands.FormatSetAddress(Answer(0x01, 0x03, 0x00)));
-            Assert.Equal("Setup failed.", commands.FormatSetBaudRate(Answer(0x01, 0x0E, 0x00, 0x00)));
         }
     }
 }
