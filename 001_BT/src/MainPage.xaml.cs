@@ -326,11 +326,11 @@ namespace BT
                     case AdvertisementRecordType.ManufacturerSpecificData:
                         device.SetData(record.Data);
 
-                        if (device.BluetoothType != BluetoothTypeEnum.Null)
+                        if (device.BluetoothType == BluetoothTypeEnum.BluetoothSensor)
                         {
                             if (device.IsDebug)
                             {
-                                string str = $"{device.Time},{device.Temperature},{device.Frequency},{device.Fuel},{BitConverter.ToString(record.Data).Replace("-", "")},{device.FuelId}";
+                                string str = $"{device.Time},{device.Temperature},{device.Frequency},{device.Voltage},{BitConverter.ToString(record.Data).Replace("-", "")},{device.FuelId}";
                                 bLEDevices.Add(str);
                             }
 
@@ -765,7 +765,7 @@ namespace BT
                         sheet.Cell(i + 2, 1).Value = DateTime.Parse(str[0]);
                         sheet.Cell(i + 2, 2).Value = double.Parse(str[1].Trim());
                         sheet.Cell(i + 2, 3).Value = double.Parse(str[2].Trim());
-                        sheet.Cell(i + 2, 4).Value = double.Parse(str[3].Replace("V", "").Trim());
+                        sheet.Cell(i + 2, 4).Value = double.Parse(str[3].Replace("V", "").Replace("%", "").Trim());
                         sheet.Cell(i + 2, 5).Value = str[4].Trim();
                         sheet.Cell(i + 2, 6).Value = str[5].Trim();
 

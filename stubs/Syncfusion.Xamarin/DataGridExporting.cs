@@ -1,4 +1,4 @@
-// Stand-in for Syncfusion.SfDataGrid.XForms.Exporting: the grid's visible columns (less the excluded ones) and rows
+// Stand-in for Syncfusion.SfDataGrid.XForms.Exporting: the grid's columns, hidden ones too (less the excluded ones), and rows
 // written to a workbook of the Syncfusion.XlsIO stand-in.
 using System;
 using System.Collections.Generic;
@@ -17,7 +17,7 @@ namespace Syncfusion.SfDataGrid.XForms.Exporting
         public ExcelEngine ExportToExcel(SfDataGrid dataGrid, DataGridExcelExportingOption excelExportingOption)
         {
             var excluded = excelExportingOption?.ExcludedColumns ?? new List<string>();
-            var columns = dataGrid.VisibleColumns().Where(c => !excluded.Contains(c.MappingName)).ToList();
+            var columns = dataGrid.Columns.Where(c => !excluded.Contains(c.MappingName)).ToList();
             var engine = new ExcelEngine();
             var sheet = engine.Excel.Workbooks.Create(1).Worksheets[0];
             for (int c = 0; c < columns.Count; c++)

@@ -230,6 +230,7 @@ namespace BT
 
             AutoScrollSwitch = new Xamarin.Forms.Switch
             {
+                StyleId = "AutoScrollSwitch",
                 IsToggled = true,
                 HorizontalOptions = LayoutOptions.End,
                 VerticalOptions = LayoutOptions.Center
@@ -247,6 +248,15 @@ namespace BT
             };
             clearDebugButton.Clicked += OnClearDebugClicked;
             debugToolbar.Children.Add(clearDebugButton);
+
+            var exportRawButton = new Button
+            {
+                Text = "Export",
+                FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Button)),
+                HorizontalOptions = LayoutOptions.End
+            };
+            exportRawButton.Clicked += Export_Clicked;
+            debugToolbar.Children.Add(exportRawButton);
 
             DebugLayout.Children.Add(debugToolbar);
 

@@ -1068,6 +1068,7 @@ namespace BT.Class
                         BroadcastInterval = 0;
                     }
                     Voltage = $"{battery} %";
+                    Temperature = temperature;
                     Temp = $"{temperature:F2} ℃";
                     Frequency = frequency.ToString("");
                     Volume = sensorValue;
