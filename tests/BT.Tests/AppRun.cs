@@ -3,7 +3,9 @@
 using System;
 using System.Linq;
 using BT.Class;
+using Plugin.BLE;
 using Plugin.BLE.Simulation;
+using Xamarin.Forms;
 using Xamarin.Forms.Platform.Text;
 using Xunit;
 
@@ -47,6 +49,15 @@ namespace BT.Tests
 
         public void Dispose()
         {
+            // A phone ends the app with its process. Here the links drop and the device list is left, so that the app's
+            // scan, live-data reads and uploads end with the run instead of going on into the next one.
+            foreach (var device in SimulatedRadio.Devices)
+                CrossBluetoothLE.Current.Adapter.DisconnectDeviceAsync(device).Wait();
+            if (Application.Current?.MainPage is NavigationPage navigation)
+            {
+                navigation.PopToRootAsync().Wait(TimeSpan.FromSeconds(10));
+                Xamarin.Forms.Device.InvokeOnMainThreadAsync(navigation.SendDisappearing).Wait(TimeSpan.FromSeconds(20));
+            }
             Platform.Quit();
             Config.IsDebug = false;
             Config.ServerUrl = null;
