@@ -53,7 +53,7 @@ namespace BT.View
                         device.Voltage = $"{uint16 / 100f:f2}V";
                         device.Temperature = Convert.ToInt16(v.Substring(16, 4), 16) * 0.125;
                         device.Temp = $"{device.Temperature:f2} ℃";
-                        device.version_number = Convert.ToInt16(v.Substring(20, 2), 16) * 0.1;
+                        device.version_number = Convert.ToInt16(v.Substring(20, 2), 16) / 10.0;
                        var  version_type = Convert.ToInt16(v.Substring(22, 2), 16);
 
                         device.Version = $"V{device.version_number}";

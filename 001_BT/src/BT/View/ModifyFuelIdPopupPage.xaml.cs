@@ -17,7 +17,10 @@ namespace BT.View
         {
             InitializeComponent();
             this.devices = devices;
-            BindingContext = devices;
+            if (!Config.IsAutoID)
+            {
+                BindingContext = devices;
+            }
         }
         protected override void OnAppearing()
         {
@@ -107,7 +110,7 @@ namespace BT.View
             try
             {
                 ((Button)sender).IsEnabled = false;
-                newFuelId.Value = Config.ID - 1;
+                newFuelId.Value = newFuelId.Value - 1;
                 Config.IsAutoID = true;
 
             }
@@ -122,7 +125,7 @@ namespace BT.View
             try
             {
                 ((Button)sender).IsEnabled = false;
-                newFuelId.Value = Config.ID + 1;
+                newFuelId.Value = newFuelId.Value + 1;
                 Config.IsAutoID = true;
 
             }
