@@ -12,7 +12,9 @@ namespace Plugin.BLE
 {
     public static class CrossBluetoothLE
     {
-        public static IBluetoothLE Current { get; } = new Simulation.SimulatedBluetoothLE();
+        // A new one for each load of the devices: an app left running from an earlier run keeps its old adapter, which
+        // hears nothing.
+        public static IBluetoothLE Current { get; internal set; } = new Simulation.SimulatedBluetoothLE();
     }
 }
 

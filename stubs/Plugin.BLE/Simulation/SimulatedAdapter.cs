@@ -48,7 +48,7 @@ namespace Plugin.BLE.Simulation
             var heard = new HashSet<Guid>();
             try
             {
-                while (!scan.IsCancellationRequested)
+                while (!scan.IsCancellationRequested && CrossBluetoothLE.Current.Adapter == this)
                 {
                     foreach (var device in SimulatedRadio.Devices)
                     {

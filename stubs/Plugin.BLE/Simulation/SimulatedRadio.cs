@@ -57,6 +57,7 @@ namespace Plugin.BLE.Simulation
 
         private static void Replace(string json)
         {
+            CrossBluetoothLE.Current = new SimulatedBluetoothLE();
             Devices = Array.Empty<SimulatedDevice>();
             _entries = new Dictionary<Guid, JObject>();
             Apply(json);
