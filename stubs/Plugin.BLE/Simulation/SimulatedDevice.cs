@@ -125,7 +125,9 @@ namespace Plugin.BLE.Simulation
                 }
                 if (state != DeviceState.Connected)
                 {
+                    // Plugin.BLE hands out new characteristics on the next link: the old one's listeners hear no more
                     _notify.Notifying = false;
+                    _notify.DropListeners();
                 }
                 State = state;
             }
@@ -271,6 +273,8 @@ namespace Plugin.BLE.Simulation
         public bool CanWrite => (Properties & (CharacteristicPropertyType.Write | CharacteristicPropertyType.WriteWithoutResponse)) != 0;
 
         internal bool Notifying { get; set; }
+
+        internal void DropListeners() => ValueUpdated = null;
 
         public Task<bool> WriteAsync(byte[] data, CancellationToken cancellationToken = default)
         {
