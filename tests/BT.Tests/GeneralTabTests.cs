@@ -121,11 +121,14 @@ namespace BT.Tests
         [Fact]
         public void AnswersWithNegativeValuesAndUnitsAreParsed()
         {
-            using var app = Open(",\"temperature\":-12.5,\"voltage\":3.6,\"version\":1.0,\"txPower\":-20,\"outputMode\":2," +
-                "\"calibration\":[[0,0,0],[5000,500,200]]");
-            app.WaitFor("Temperature: -12.50 ℃", "Voltage: 3.60V", "Version: V1\n", "Volume: 100 L");
+            using var app = Open(",\"calibration\":[[0,0,0],[5000,500,200]]");
+            var sensor = app.Device<SimulatedSensor>();
+            (sensor.Temperature, sensor.Voltage, sensor.TxPower, sensor.OutputMode) = (-12.5, 3.6, -20, 2);
+            app.WaitFor("Temperature: -12.50 ℃", "Voltage: 3.60V", "Version: V1\n");
             app.Do("tab Setting");
             app.WaitFor("[-20 dBm]", "(x) Volume(L)");
+            app.Do("tab General");
+            app.WaitFor("Volume: 100 L");
         }
 
         [Fact]

@@ -139,9 +139,15 @@ namespace BT.Tests
         {
             using var app = new AppRun("[{\"kind\":\"sensor\",\"fuelId\":1101,\"password\":\"87654321\"}]");
             app.Connect("ID:1101", "Password Validation");
-            app.Do("back");
-            app.Do("tab Setting");
-            Assert.Contains("The verification password is incorrect.", app.Do("tap Change SN"));
+            string said = "";
+            // the app asks again every 6 s: a popup back before the tap is closed once more, as a user would
+            for (int i = 0; i < 3 && !said.Contains("[ Change SN ]"); i++)
+            {
+                app.Do("back");
+                app.Do("tab Setting");
+                said = app.Do("tap Change SN");
+            }
+            Assert.Contains("The verification password is incorrect.", said);
             app.Do("answer OK");
             app.WaitFor("Password Validation");
             app.Do("type passwordEntry 87654321");
