@@ -17,9 +17,13 @@ namespace BT.Tests
     {
         public TextPlatform Platform { get; }
 
-        public AppRun(string devicesJson, bool debug = false, string server = null)
+        /// <summary>devices: the devices file's JSON, or the path of a devices file (which the radio reads again when it changes).</summary>
+        public AppRun(string devices, bool debug = false, string server = null)
         {
-            SimulatedRadio.LoadJson(devicesJson);
+            if (System.IO.File.Exists(devices))
+                SimulatedRadio.Load(devices);
+            else
+                SimulatedRadio.LoadJson(devices);
             Config.IsDebug = debug;
             Config.ServerUrl = server;
             Platform = TextPlatform.Start(() => new App());

@@ -1,6 +1,8 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Plugin.BLE.Simulation;
 using Xunit;
 
@@ -64,13 +66,16 @@ namespace BT.Tests
         public void PullClearsTheListAndItFillsAgain()
         {
             const string devices = "[ { kind: 'sensor', fuelId: 11 }, { kind: 'sensor', fuelId: 22 } ]";
-            using var app = new AppRun(devices);
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, devices);
+            using var app = new AppRun(file);
             app.WaitFor("ID:11 ", "ID:22 ");
-            SimulatedRadio.LoadJson("[]");
+            File.WriteAllText(file, "[]");
+            Assert.True(SpinWait.SpinUntil(() => SimulatedRadio.Devices.Count == 0, 5000));
             string screen = app.Do("pull");
             Assert.DoesNotContain("ID:", screen);
             app.WaitFor("Scanning");
-            SimulatedRadio.LoadJson(devices);
+            File.WriteAllText(file, devices);
             app.WaitFor("ID:11 ", "ID:22 ");
         }
 
