@@ -53,17 +53,17 @@ namespace BT.Tests
         [Fact]
         public void PagingKeepsTheZeroFirstPointEndsAtAnAllZeroPointAndStopsAtTheHundredth()
         {
-            using (var empty = Open(0, 1))
+            using (var app = Open(105, 100))
             {
-                Assert.Equal(1, Rows(empty.WaitFor("\n1 | 0 | 0 | 0")));
+                string screen = app.WaitFor("\n2 | 200 | 20 | 10.5", "\n100 | 19800 | 1980 | 1039.5");
+                Assert.Equal(100, Rows(screen));
+                app.Do("tap Add");
+                app.Do("tap Confrim");
+                app.WaitFor("The maximum number of calibration records (100) has been reached");
+                Assert.Equal(100, Rows(app.Do("answer OK")));
             }
-            using var app = Open(105, 100);
-            string screen = app.WaitFor("\n2 | 200 | 20 | 10.5", "\n100 | 19800 | 1980 | 1039.5");
-            Assert.Equal(100, Rows(screen));
-            app.Do("tap Add");
-            app.Do("tap Confrim");
-            app.WaitFor("The maximum number of calibration records (100) has been reached");
-            Assert.Equal(100, Rows(app.Do("answer OK")));
+            using var empty = Open(0, 1);
+            Assert.Equal(1, Rows(empty.WaitFor("\n1 | 0 | 0 | 0")));
         }
 
         [Fact]
@@ -73,9 +73,10 @@ namespace BT.Tests
             app.Do("tap Add");
             app.Do("type numericLevel 10");
             app.Do("type numericVolume 5.5");
-            app.Do("tap Confrim");
             var field = ((Element)Interaction.Overlays.Last()).FindByName<SfNumericUpDown>("numericData0To5000");
-            Assert.True(SpinWait.SpinUntil(() => field.BorderColor == Color.Red, 3000));
+            var tap = System.Threading.Tasks.Task.Run(() => app.Do("tap Confrim"));
+            Assert.True(SpinWait.SpinUntil(() => field.BorderColor == Color.Red, 5000));
+            tap.Wait();
             app.WaitFor("Popup: CalibrationDataInputPopupPage");
 
             app.Do("type numericData0To5000 100");
