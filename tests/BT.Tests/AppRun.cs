@@ -5,7 +5,6 @@ using System.Linq;
 using BT.Class;
 using Plugin.BLE;
 using Plugin.BLE.Simulation;
-using Xamarin.Forms;
 using Xamarin.Forms.Platform.Text;
 using Xunit;
 
@@ -53,18 +52,11 @@ namespace BT.Tests
 
         public void Dispose()
         {
-            // A phone ends the app with its process. Here the links drop and the device list is left, so that the app's
-            // scan, live-data reads and uploads end with the run instead of going on into the next one.
+            // A phone ends the app with its process. Here the links drop, so that the app's live-data reads and uploads
+            // end with the run; its scan goes on, on a radio that the next run's devices no longer use.
             foreach (var device in SimulatedRadio.Devices)
                 CrossBluetoothLE.Current.Adapter.DisconnectDeviceAsync(device).Wait();
-            if (Application.Current?.MainPage is NavigationPage navigation)
-            {
-                navigation.PopToRootAsync().Wait(TimeSpan.FromSeconds(10));
-                Xamarin.Forms.Device.InvokeOnMainThreadAsync(navigation.SendDisappearing).Wait(TimeSpan.FromSeconds(20));
-            }
             Platform.Quit();
-            // the app is gone (its page stopped its scan loop), and so is the scan it left running on the shared radio
-            CrossBluetoothLE.Current.Adapter.StopScanningForDevicesAsync().Wait();
             Config.IsDebug = false;
             Config.ServerUrl = null;
         }
