@@ -54,9 +54,9 @@ namespace BT.Tests
             app.Do("toggle RestartIsWork");
             app.Do("tap Modify");
             app.Do("answer Yes");
-            // what "No" would have sent goes first: by the time the interval is 7 its answers would be on the screen
-            Assert.True(app.Platform.WaitFor(s => sensor.BroadcastInterval == 7, TimeSpan.FromSeconds(20)));
-            Assert.True(Alerts(app.Platform.Screen, "Successful operation.") <= 1);
+            // what "No" would have sent goes first: the interval's first change would be to 9
+            Assert.True(app.Platform.WaitFor(s => sensor.BroadcastInterval != 6, TimeSpan.FromSeconds(20)));
+            Assert.Equal(7, sensor.BroadcastInterval);
             Assert.True(app.Platform.WaitFor(s => (sensor.TxPower, sensor.BroadcastProtocol, sensor.OutputMode, sensor.Led, sensor.RestartWork)
                 == (4, 0, 2, false, false), TimeSpan.FromSeconds(20)));
             Assert.True(app.Platform.WaitFor(s => Alerts(s, "Successful operation.") == 4, TimeSpan.FromSeconds(20)));
