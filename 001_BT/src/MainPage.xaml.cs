@@ -375,7 +375,10 @@ namespace BT
             selectedDevice = e.ItemData as BLEDevice;
 
             if (selectedDevice.BluetoothType == BluetoothTypeEnum.Null)
+            {
+                listView.IsEnabled = true;
                 return;
+            }
 
             try
             {
@@ -416,7 +419,8 @@ namespace BT
             }
             finally
             {
-                StartScanScanThreadTask();
+                if (Navigation.NavigationStack.LastOrDefault() == this)
+                    StartScanScanThreadTask();
                 listView.IsEnabled = true;
             }
         }
@@ -539,15 +543,17 @@ namespace BT
                         var existingDevice = (AG_BFLS_Data)existingObj;
                         if (existingDevice.bleId == device.bleId)
                         {
-                            var DevBle = viewModel.DeviceList.FirstOrDefault(d => d.BleDevice.Id.ToString() == device.bleId);
-
                             if (CheckBleDataIsError(device, existingDevice))
                             {
-                                if (DevBle != null )
+                                Device.BeginInvokeOnMainThread(() =>
                                 {
-                                    DevBle.IsErrorData = true;
-                                    DevBle.SaveOkBackColor = (Color)resources["Red"];
-                                }
+                                    var DevBle = viewModel.DeviceList.FirstOrDefault(d => d.BleDevice.Id.ToString() == device.bleId);
+                                    if (DevBle != null )
+                                    {
+                                        DevBle.IsErrorData = true;
+                                        DevBle.SaveOkBackColor = (Color)resources["Red"];
+                                    }
+                                });
                                 BLE_Buffer.Update(device.bleId, device);
                                 lock (_blue_datas)
                                 {
@@ -556,11 +562,15 @@ namespace BT
                             }
                             else
                             {
-                                if (DevBle != null )
+                                Device.BeginInvokeOnMainThread(() =>
                                 {
-                                    DevBle.IsErrorData = false; 
-                                    DevBle.SaveOkBackColor = (Color)resources["Green"];
-                                }
+                                    var DevBle = viewModel.DeviceList.FirstOrDefault(d => d.BleDevice.Id.ToString() == device.bleId);
+                                    if (DevBle != null )
+                                    {
+                                        DevBle.IsErrorData = false; 
+                                        DevBle.SaveOkBackColor = (Color)resources["Green"];
+                                    }
+                                });
                                 continue;
                             }
                         }
@@ -573,20 +583,24 @@ namespace BT
                             _blue_datas.Enqueue(device);
                         }
 
-                        var DevBle = viewModel.DeviceList.FirstOrDefault(d => d.BleDevice.Id.ToString() == device.bleId);
-                        if (DevBle != null)
+                        bool isError = CheckBleDataIsError(device);
+                        Device.BeginInvokeOnMainThread(() =>
                         {
-                            if (CheckBleDataIsError(device))
+                            var DevBle = viewModel.DeviceList.FirstOrDefault(d => d.BleDevice.Id.ToString() == device.bleId);
+                            if (DevBle != null)
                             {
-                                DevBle.IsErrorData = true;
-                                DevBle.SaveOkBackColor = (Color)resources["Red"];
+                                if (isError)
+                                {
+                                    DevBle.IsErrorData = true;
+                                    DevBle.SaveOkBackColor = (Color)resources["Red"];
+                                }
+                                else
+                                {
+                                    DevBle.IsErrorData = false;
+                                    DevBle.SaveOkBackColor = (Color)resources["Green"];
+                                } 
                             }
-                            else
-                            {
-                                DevBle.IsErrorData = false;
-                                DevBle.SaveOkBackColor = (Color)resources["Green"];
-                            } 
-                        }
+                        });
                          
                     }
                 }
@@ -614,19 +628,23 @@ namespace BT
                     var msg = await _webServiceViewModel.UploadBLE_Log(device);
                     if (msg != null)
                     {
-                        var DevBle = viewModel.DeviceList.FirstOrDefault(d => d.BleDevice.Id.ToString() == device.bleId);
-                        if (msg.Type == "0001" && msg.Message == "success")
+                        Device.BeginInvokeOnMainThread(() =>
                         {
-                            if (DevBle != null)
+                            var DevBle = viewModel.DeviceList.FirstOrDefault(d => d.BleDevice.Id.ToString() == device.bleId);
+                            if (msg.Type == "0001" && msg.Message == "success")
                             {
-                                DevBle.SaveDBBackColor = (Color)resources["Green"];
+                                if (DevBle != null)
+                                {
+                                    DevBle.SaveDBBackColor = (Color)resources["Green"];
+                                }
                             }
+                            else if (DevBle != null)
+                            {
+                                DevBle.SaveDBBackColor = (Color)resources["Red"];
+                            }
+                        });
+                        if (msg.Type == "0001" && msg.Message == "success")
                             continue;
-                        }
-                        else if (DevBle != null)
-                        {
-                            DevBle.SaveOkBackColor = (Color)resources["Red"];
-                        }
                     }
                 }
                 await Task.Delay(100);
@@ -718,6 +736,7 @@ namespace BT
         private void StopScanThreadTask(bool isWait = true)
         {
             stopScanThread = true;
+            _cts?.Cancel();
 
             if (isWait)
             {
@@ -741,7 +760,7 @@ namespace BT
             {
                 try
                 {
-                    var workbook = new XLWorkbook();
+                    using var workbook = new XLWorkbook();
 
                     var sheet = workbook.Worksheets.Add("Sheet1");
 

@@ -1,6 +1,7 @@
 // Stand-in for Syncfusion.SfDataGrid.XForms (SfDataGrid, its columns and style) and the Syncfusion.Data view it
 // exposes: rows are read from ItemsSource whenever shown; the text platform shows a header line and one line per
-// row (the visible columns' values by MappingName) and `doubletap <row>` raises GridDoubleTapped.
+// row (the visible columns' values by MappingName) and `doubletap <row>` raises GridDoubleTapped (row 0: the header,
+// which has no row data).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -150,11 +151,12 @@ namespace Syncfusion.SfDataGrid.XForms
         {
             var rows = Rows();
             int index = int.TryParse(row?.Trim(), out int number) ? number - 1 : rows.FindIndex(r => StandIn.Matches(RowText(r, VisibleColumns()), row));
-            if (!IsEnabled || index < 0 || index >= rows.Count)
+            bool header = row?.Trim() == "0";
+            if (!IsEnabled || index < 0 && !header || index >= rows.Count)
             {
                 return false;
             }
-            GridDoubleTapped?.Invoke(this, new GridDoubleTappedEventArgs(rows[index]));
+            GridDoubleTapped?.Invoke(this, new GridDoubleTappedEventArgs(header ? null : rows[index]));
             return true;
         }
 

@@ -95,8 +95,8 @@ namespace BT.Tests
             {
                 app.WaitFor("ID:1001", "ID:1002");
                 TapSortByFrequency(app);
-                Assert.True(app.Platform.WaitFor(s => Coloured(Row(s, "ID:1001"), "Green", "Green") && Coloured(Row(s, "ID:1002"), "Green", "PrimaryLighterColor")
-                    || Coloured(Row(s, "ID:1002"), "Green", "Green") && Coloured(Row(s, "ID:1001"), "Green", "PrimaryLighterColor"), TimeSpan.FromSeconds(25)));
+                Assert.True(app.Platform.WaitFor(s => Coloured(Row(s, "ID:1001"), "Green", "Green") && Coloured(Row(s, "ID:1002"), "Green", "Red")
+                    || Coloured(Row(s, "ID:1002"), "Green", "Green") && Coloured(Row(s, "ID:1001"), "Green", "Red"), TimeSpan.FromSeconds(25)));
                 Assert.Single(server.Records);
             }
 

@@ -89,6 +89,8 @@ namespace BT.Tests
         public void DoubleTappingARowAsksAndYesDeletesThePoint()
         {
             using var app = Open(23, 23);
+            Assert.DoesNotContain("!! Alert", app.Do("doubletap 0"));
+            Assert.DoesNotContain(app.Platform.Printed, line => line.StartsWith("Unhandled exception"));
             app.Do("doubletap 23");
             app.WaitFor("Are you sure you want to delete the calibration data.4400,440(mm),231(L)");
             Assert.Equal(23, Rows(app.Do("answer No")));

@@ -49,6 +49,14 @@ namespace BT.Tests
         }
 
         [Fact]
+        public void BarHeightStaysAtTheBarsEndsOutsideZeroToHundredPercent()
+        {
+            var parameters = new SensorDataParser().workParameters;
+            Assert.Equal(337, parameters.LinearConvert(120, 0, 100, 0, 337));
+            Assert.Equal(0, parameters.LinearConvert(-5, 0, 100, 0, 337));
+        }
+
+        [Fact]
         public void EmptyAndFullTakeTheCurrentFrequency()
         {
             using var app = Start(out var device);

@@ -27,6 +27,9 @@ namespace BT.Tests
             app.Do("type passwordEntry 8765");
             Assert.Contains("Password must be at least 8 characters long.", app.Do("tap Submit"));
             app.Do("answer OK");
+            app.Do("type passwordEntry 8765432a");
+            Assert.Contains("Password must be 8 digits.", app.Do("tap Submit"));
+            app.Do("answer OK");
             Assert.Contains("Password Validation", app.Do("show"));
             app.Do("type passwordEntry 87654321");
             app.Do("tap Submit");

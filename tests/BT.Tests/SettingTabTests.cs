@@ -105,6 +105,10 @@ namespace BT.Tests
             app.Do("type confirmPasswordEntry 1234");
             Assert.Contains("Password must be at least 8 characters long.", app.Do("tap Submit"));
             app.Do("answer OK");
+            app.Do("type newPasswordEntry 1111222a");
+            app.Do("type confirmPasswordEntry 1111222a");
+            Assert.Contains("Password must be 8 digits.", app.Do("tap Submit"));
+            app.Do("answer OK");
             app.Do("type newPasswordEntry 11112222");
             app.Do("type confirmPasswordEntry 11113333");
             Assert.Contains("Passwords do not match.", app.Do("tap Submit"));

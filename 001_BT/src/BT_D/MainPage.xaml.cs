@@ -40,7 +40,7 @@ namespace BT
         {
             try
             {
-                var workbook = new XLWorkbook();
+                using var workbook = new XLWorkbook();
                 var worksheet = workbook.Worksheets.Add("Sheet1");
                 worksheet.Cell("A1").Value = "Time";
                 worksheet.Cell("B1").Value = "Frequency";

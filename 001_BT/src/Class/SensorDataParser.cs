@@ -175,10 +175,10 @@ namespace BT.Class
             {
                 // 数值限制在输入范围内
                 if (value < fromMin)
-                    return fromMin;
+                    return toMin;
     
                 if (value > fromMax)
-                    return fromMax;
+                    return toMax;
 
                 // 计算缩放比例
                 double scale = (double)(toMax - toMin) / (fromMax - fromMin);

@@ -65,7 +65,7 @@ namespace BT.View
                         {
                             await Task.Delay(100);
                             scanTime = DateTime.Now;
-                            if (device.BleDevice.State == DeviceState.Connected)
+                            if (device.BleDevice.State == DeviceState.Connected && device.Characteristic != null)
                             {
                                 var command = BluetoothTarget.CommandBytes("FF", "23", "");
                                 await device.Characteristic.WriteAsync(command);
@@ -73,8 +73,11 @@ namespace BT.View
                             }
                             else
                             {
-                                SetTitle($"{device.BleDevice.State}");
-                                GeneralTitle.TextColor = Color.Red;
+                                Device.BeginInvokeOnMainThread(() =>
+                                {
+                                    SetTitle($"{device.BleDevice.State}");
+                                    GeneralTitle.TextColor = Color.Red;
+                                });
                             }
                         }
                     }

@@ -108,8 +108,11 @@ namespace BT.View
               }
               else
               {
-                SetTitle(string.Format("{0}", device.BleDevice.State)); ;
-                GeneralTitle.TextColor = Color.Red;
+                Device.BeginInvokeOnMainThread(() =>
+                {
+                  SetTitle(string.Format("{0}", device.BleDevice.State));
+                  GeneralTitle.TextColor = Color.Red;
+                });
               }
               caliTime = DateTime.Now;
             }
@@ -403,7 +406,7 @@ namespace BT.View
         if (await DisplayAlert("Disconnect", string.Format("Do you want to disconnect {0} and go back ?", device.DeviceName), "Disconnect", "No"))
         {
           device.StopScanThread = true;
-          StopScanTask();
+          await Task.Run(StopScanTask);
           DisconnectBluetoothSensor();
         }
       }
@@ -472,7 +475,7 @@ namespace BT.View
               {
                 characteristic_receive.ValueUpdated += NotifyCharachrer_ValueUpdated;
                 await characteristic_receive.StartUpdatesAsync();
-                return;
+                continue;
               }
             }
 

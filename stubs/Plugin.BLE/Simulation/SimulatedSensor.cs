@@ -28,8 +28,8 @@ namespace Plugin.BLE.Simulation
         private int _efRun;
 
         public SimulatedSensor()
-            : base("sensor", 0xFFF0, 0xFFF1, CharacteristicPropertyType.Write | CharacteristicPropertyType.WriteWithoutResponse,
-                0xFFF2, CharacteristicPropertyType.Notify)
+            : base("sensor", 0xFFF0, 0xFFF2, CharacteristicPropertyType.Notify,
+                0xFFF1, CharacteristicPropertyType.Write | CharacteristicPropertyType.WriteWithoutResponse)
         {
             Name = "TalveRa-FS";
         }

@@ -98,6 +98,10 @@ namespace BT.View
                 Config.ID = (int)newFuelId.Value;
                 Config.IsAutoID = true;
             }
+            catch (Exception ex)
+            {
+                await DisplayAlert("Warning", ex.Message ?? "", "OK");
+            }
             finally
             {
                 ((Button)sender).IsEnabled = true;

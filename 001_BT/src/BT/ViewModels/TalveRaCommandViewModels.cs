@@ -154,7 +154,7 @@ namespace BT.ViewModels
                 }
 
                 BluetoothTarget.Address = address;
-                Console.WriteLine("ads+", BluetoothTarget.Address);
+                Console.WriteLine("ads+{0}", BluetoothTarget.Address);
             }
             catch (Exception ex)
             {
@@ -310,7 +310,7 @@ namespace BT.ViewModels
                         minFrequency = this.HexToInt($"{hex.Substring(20, 2)}{hex.Substring(18, 2)}"),
                         fullFrequency = this.HexToInt($"{hex.Substring(24, 2)}{hex.Substring(22, 2)}"),
                         emptyFrequency = this.HexToInt($"{hex.Substring(28, 2)}{hex.Substring(26, 2)}"),
-                        height = this.HexToInt($"{hex.Substring(32, 2)}{hex.Substring(30, 2)}") / 10,
+                        height = this.HexToInt($"{hex.Substring(32, 2)}{hex.Substring(30, 2)}") / 10f,
                         outputType = this.HexToInt($"{hex.Substring(34, 2)}"),
                         address = $"{hex.Substring(36, 2)}",
                         autocalibMode = this.HexToInt($"{hex.Substring(38, 2)}"),
@@ -404,7 +404,7 @@ namespace BT.ViewModels
                 else
                 {
                     int hexInt = this.HexToInt($"{hex.Substring(6, 4)}");
-                    return hexInt * 9000 / 2940;
+                    return hexInt * 9000m / 2940;
                 }
             }
             catch (Exception ex)

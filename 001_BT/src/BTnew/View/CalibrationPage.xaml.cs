@@ -74,8 +74,6 @@ public partial class CalibrationPage : ContentPage
             ShowMajorGridLines = true,
             ShowTrackballInfo = true,
         };
-        sfChartCalibration.PrimaryAxis.TrackballLabelStyle.BackgroundColor = Color.Transparent;
-        sfChartCalibration.PrimaryAxis.TrackballLabelStyle.BorderColor = Color.Transparent;
         xAxis = new Syncfusion.SfChart.XForms.NumericalAxis()
         {
             Title = new Syncfusion.SfChart.XForms.ChartAxisTitle()
@@ -94,6 +92,8 @@ public partial class CalibrationPage : ContentPage
             EdgeLabelsDrawingMode = Syncfusion.SfChart.XForms.EdgeLabelsDrawingMode.Shift
         };
         sfChartCalibration.PrimaryAxis = xAxis;
+        sfChartCalibration.PrimaryAxis.TrackballLabelStyle.BackgroundColor = Color.Transparent;
+        sfChartCalibration.PrimaryAxis.TrackballLabelStyle.BorderColor = Color.Transparent;
         yAxis = new Syncfusion.SfChart.XForms.NumericalAxis()
         {
             LabelStyle = new Syncfusion.SfChart.XForms.ChartAxisLabelStyle() { TextColor = Color.White },
@@ -264,7 +264,8 @@ public partial class CalibrationPage : ContentPage
     }
     private async void CalibrationDgv_GridDoubleTapped(object sender, Syncfusion.SfDataGrid.XForms.GridDoubleTappedEventArgs e)
     {
-        var inputCalibrationData = (InputCalibrationData)e.RowData;
+        if (!(e.RowData is InputCalibrationData inputCalibrationData))
+            return;
         bool answer = await DisplayAlert("Calibration Data", $"Are you sure you want to delete the calibration data.{inputCalibrationData.FixVolume},{inputCalibrationData.Level}(mm),{inputCalibrationData.Volume}(L)", "Yes", "No");
         if (answer)
         {
@@ -314,7 +315,7 @@ public partial class CalibrationPage : ContentPage
         {
             IsLoading(true);
             // 创建 Excel 工作簿
-            var workbook = new ClosedXML.Excel.XLWorkbook();
+            using var workbook = new ClosedXML.Excel.XLWorkbook();
             var worksheet = workbook.Worksheets.Add("Sheet1");
 
             worksheet.Cell("A1").Value = "Data(0-5000)";

@@ -159,7 +159,7 @@ namespace BT.View
 
                 Console.WriteLine("BLE Disconnect");
 
-                generalPage.StopScanTask();
+                await Task.Run(generalPage.StopScanTask);
 
                 device.Characteristic = null;
                 using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60)))
@@ -172,6 +172,7 @@ namespace BT.View
                     }
                     catch (TaskCanceledException)
                     {
+                        generalPage.StartScanTask();
                         await DisplayAlert("Connection Exception", "Connection failed, please reconnect.", "OK");
                         return;
                     }

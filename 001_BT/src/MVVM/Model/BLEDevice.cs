@@ -1033,7 +1033,7 @@ namespace BT.Class
 
         private void TelvetiaDominator()
         {
-            if (Data.Length >= 23)
+            if (Data.Length >= 24)
             {
                 try
                 {

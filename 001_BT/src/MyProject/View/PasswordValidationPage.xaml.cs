@@ -39,6 +39,14 @@ namespace BT.View
                 var value = BluetoothTarget.CreateCommandBytes(devices, CommandType.VerifyPassword.GetDescription(), passwordHex);
                 await devices.Characteristic.WriteAsync(value);
             }
+            catch (FormatException)
+            {
+                await DisplayAlert("Error", $"Password must be {length} digits.", "OK");
+            }
+            catch (Exception ex)
+            {
+                await DisplayAlert("Warning", ex.Message ?? "", "OK");
+            }
             finally
             {
                 button.IsEnabled = true;

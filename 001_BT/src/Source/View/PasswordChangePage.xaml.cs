@@ -52,7 +52,15 @@ namespace BT.View
 
                 var bytecomand = BluetoothTarget.CreateCommandBytes(devices, CommandType.SetPassword.GetDescription(), Data1);
                 await devices.Characteristic.WriteAsync(bytecomand);
-            }            
+            }
+            catch (FormatException)
+            {
+                await DisplayAlert("Error", $"Password must be {passwordlength} digits.", "OK");
+            }
+            catch (Exception ex)
+            {
+                await DisplayAlert("Warning", ex.Message ?? "", "OK");
+            }
             finally { btn.IsEnabled = true; }
 
         }

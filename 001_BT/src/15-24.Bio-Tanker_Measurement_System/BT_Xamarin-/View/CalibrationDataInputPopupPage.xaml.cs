@@ -86,7 +86,7 @@ namespace BT.View
             }
             catch (Exception ex)
             {
-                var n = ex.Message;
+                await DisplayAlert("Warning", ex.Message ?? "", "OK");
             }
 
             await Navigation.PopAllPopupAsync(true);

@@ -572,7 +572,7 @@ namespace BT.View
                 if (answer)
                 {
                     bLEDevice.StopScanThread = true;
-                    StopScanTask();
+                    await Task.Run(StopScanTask);
 
                     DisconnectBluetoothSensor();
                 }
