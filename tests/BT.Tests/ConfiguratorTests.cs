@@ -43,17 +43,12 @@ namespace BT.Tests
             string screen = app.WaitFor("75%", ":6000Hz");
             Assert.Matches(new Regex(@"^\d\d:\d\d:\d\d:6000Hz$", RegexOptions.Multiline), screen);
             Assert.Equal(253, BarHeight());
+            // a level outside 0-100 % (the stand-in keeps it inside) gives the bar's ends
+            var parameters = new SensorDataParser().workParameters;
+            Assert.Equal((337, 0), (parameters.LinearConvert(120, 0, 100, 0, 337), parameters.LinearConvert(-5, 0, 100, 0, 337)));
 
             device.SensorAnswers = false;
             app.WaitFor("Sensor has been disconnected");
-        }
-
-        [Fact]
-        public void BarHeightStaysAtTheBarsEndsOutsideZeroToHundredPercent()
-        {
-            var parameters = new SensorDataParser().workParameters;
-            Assert.Equal(337, parameters.LinearConvert(120, 0, 100, 0, 337));
-            Assert.Equal(0, parameters.LinearConvert(-5, 0, 100, 0, 337));
         }
 
         [Fact]

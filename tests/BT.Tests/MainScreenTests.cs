@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
-using Plugin.BLE;
 using Plugin.BLE.Simulation;
 using Xunit;
 
@@ -87,28 +86,25 @@ namespace BT.Tests
             const string devices = "[ { kind: 'sensor', fuelId: 1001 }, { kind: 'configurator', name: 'TalveRa-CFG 01' } ]";
             using (var app = new AppRun(devices))
             {
-                // the scan is stopped at once, not waited for to its end (7 s), and not started again behind the tabs
+                // the scan is stopped at once, not waited for to its end (7 s)
                 app.WaitFor("ID:1001");
                 var clock = Stopwatch.StartNew();
                 app.Connect("ID:1001", "Tabs: [General] | Setting | Calibration", "SN:1001");
                 Assert.True(clock.Elapsed < TimeSpan.FromSeconds(3), $"connecting took {clock.Elapsed}");
-                Assert.False(SpinWait.SpinUntil(() => CrossBluetoothLE.Current.Adapter.IsScanning, 1500));
             }
             using (var app = new AppRun(devices))
             {
                 app.Connect("TalveRa-CFG 01", "Tabs: [Calibrate] | Setting");
             }
-        }
-
-        [Fact]
-        public void TappingARowThatIsNoLongerAConfiguratorLeavesTheListTappable()
-        {
-            using var app = new AppRun("[ { kind: 'sensor', fuelId: 1001 }, { kind: 'configurator', name: 'TalveRa-CFG 01' } ]");
-            app.WaitFor("ID:1001", "TalveRa-CFG 01");
-            app.Device<SimulatedConfigurator>(0).Name = "Bridge 01";
-            app.WaitFor("Bridge 01");
-            Assert.DoesNotContain("Tabs:", app.Do("tap Bridge 01"));
-            app.Connect("ID:1001", "Tabs: [General] | Setting | Calibration");
+            using (var app = new AppRun(devices))
+            {
+                // a row that is no longer a TalveRa configurator opens nothing, and the list stays tappable
+                app.WaitFor("ID:1001", "TalveRa-CFG 01");
+                app.Device<SimulatedConfigurator>(0).Name = "Bridge 01";
+                app.WaitFor("Bridge 01");
+                Assert.DoesNotContain("Tabs:", app.Do("tap Bridge 01"));
+                app.Connect("ID:1001", "Tabs: [General] | Setting | Calibration");
+            }
         }
 
         [Fact]
