@@ -543,17 +543,19 @@ namespace BT
                         var existingDevice = (AG_BFLS_Data)existingObj;
                         if (existingDevice.bleId == device.bleId)
                         {
-                            if (CheckBleDataIsError(device, existingDevice))
+                            bool isError = CheckBleDataIsError(device, existingDevice);
+                            Device.BeginInvokeOnMainThread(() =>
                             {
-                                Device.BeginInvokeOnMainThread(() =>
+                                var DevBle = viewModel.DeviceList.FirstOrDefault(d => d.BleDevice.Id.ToString() == device.bleId);
+                                if (DevBle != null )
                                 {
-                                    var DevBle = viewModel.DeviceList.FirstOrDefault(d => d.BleDevice.Id.ToString() == device.bleId);
-                                    if (DevBle != null )
-                                    {
-                                        DevBle.IsErrorData = true;
-                                        DevBle.SaveOkBackColor = (Color)resources["Red"];
-                                    }
-                                });
+                                    DevBle.IsErrorData = isError;
+                                    DevBle.SaveOkBackColor = (Color)resources[isError ? "Red" : "Green"];
+                                }
+                            });
+
+                            if (isError)
+                            {
                                 BLE_Buffer.Update(device.bleId, device);
                                 lock (_blue_datas)
                                 {
@@ -562,15 +564,6 @@ namespace BT
                             }
                             else
                             {
-                                Device.BeginInvokeOnMainThread(() =>
-                                {
-                                    var DevBle = viewModel.DeviceList.FirstOrDefault(d => d.BleDevice.Id.ToString() == device.bleId);
-                                    if (DevBle != null )
-                                    {
-                                        DevBle.IsErrorData = false; 
-                                        DevBle.SaveOkBackColor = (Color)resources["Green"];
-                                    }
-                                });
                                 continue;
                             }
                         }
@@ -589,16 +582,8 @@ namespace BT
                             var DevBle = viewModel.DeviceList.FirstOrDefault(d => d.BleDevice.Id.ToString() == device.bleId);
                             if (DevBle != null)
                             {
-                                if (isError)
-                                {
-                                    DevBle.IsErrorData = true;
-                                    DevBle.SaveOkBackColor = (Color)resources["Red"];
-                                }
-                                else
-                                {
-                                    DevBle.IsErrorData = false;
-                                    DevBle.SaveOkBackColor = (Color)resources["Green"];
-                                } 
+                                DevBle.IsErrorData = isError;
+                                DevBle.SaveOkBackColor = (Color)resources[isError ? "Red" : "Green"];
                             }
                         });
                          
@@ -628,22 +613,16 @@ namespace BT
                     var msg = await _webServiceViewModel.UploadBLE_Log(device);
                     if (msg != null)
                     {
+                        bool success = msg.Type == "0001" && msg.Message == "success";
                         Device.BeginInvokeOnMainThread(() =>
                         {
                             var DevBle = viewModel.DeviceList.FirstOrDefault(d => d.BleDevice.Id.ToString() == device.bleId);
-                            if (msg.Type == "0001" && msg.Message == "success")
+                            if (DevBle != null)
                             {
-                                if (DevBle != null)
-                                {
-                                    DevBle.SaveDBBackColor = (Color)resources["Green"];
-                                }
-                            }
-                            else if (DevBle != null)
-                            {
-                                DevBle.SaveDBBackColor = (Color)resources["Red"];
+                                DevBle.SaveDBBackColor = (Color)resources[success ? "Green" : "Red"];
                             }
                         });
-                        if (msg.Type == "0001" && msg.Message == "success")
+                        if (success)
                             continue;
                     }
                 }
