@@ -961,14 +961,14 @@ namespace BT.Class
             if (Data.Length >= 15)
             {
                 FuelId = Convert.ToInt32(MyBluetooth.ByteToHex(Data.Skip(0).Take(3).ToArray()), 16);
-                FuelIdHex = Convert.ToInt32(FuelId).ToString("X6").Insert(2, " ").Insert(5, " ");
+                FuelIdHex = FuelId.ToString("X6").Insert(2, " ").Insert(5, " ");
 
                 string sensorData = MyBluetooth.ByteToHex(Data.Skip(3).Take(2).ToArray());
 
                 OutputMode = Convert.ToByte(sensorData.Substring(0, 1), 16);
 
                 ushort u_Voltage = Convert.ToUInt16(sensorData.Substring(1), 16);
-                Voltage = $"{(float)u_Voltage / (double)100:F2}V";
+                Voltage = $"{u_Voltage / 100.0:F2}V";
 
                 byte[] TempBytes = Data.Skip(5).Take(2).ToArray();
                 Int16 tempCode;
@@ -1042,7 +1042,7 @@ namespace BT.Class
                     string header = ConvertFromBytes<string>(Data.Skip(0).Take(5).ToArray(), (string hex) => { return hex; });
                     byte devType = ConvertFromBytes<byte>(Data.Skip(5).Take(1).ToArray(), (string hex) => { return Convert.ToByte(hex, 16); });
                     FuelId = Convert.ToInt32(ConvertFromBytes<string>(Data.Skip(6).Take(3).ToArray(), (string hex) => { return hex; }), 16);
-                    FuelIdHex = Convert.ToInt32(FuelId).ToString("X6").Insert(2, " ").Insert(5, " ");
+                    FuelIdHex = FuelId.ToString("X6").Insert(2, " ").Insert(5, " ");
                     long counter = ConvertFromBytes<long>(Data.Skip(9).Take(4).ToArray(), (string hex) => { return Convert.ToInt64(hex, 16); });
                     byte flags = ConvertFromBytes<byte>(Data.Skip(13).Take(1).ToArray(), (string hex) => { return Convert.ToByte(hex, 16); });
                     int frequency = ConvertFromBytes<int>(Data.Skip(14).Take(2).ToArray(), (string hex) => { return Convert.ToInt32(hex, 16); });
