@@ -971,8 +971,7 @@ namespace BT.Class
                 Voltage = $"{u_Voltage / 100.0:F2}V";
 
                 byte[] TempBytes = Data.Skip(5).Take(2).ToArray();
-                Int16 tempCode;
-                tempCode = Convert.ToInt16(MyBluetooth.ByteToHex(TempBytes), 16);
+                Int16 tempCode = Convert.ToInt16(MyBluetooth.ByteToHex(TempBytes), 16);
                 Temperature = tempCode * 0.125f;
                 Temp = $"{Temperature:F2} ℃";
 
