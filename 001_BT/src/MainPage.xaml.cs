@@ -352,8 +352,7 @@ namespace BT
 
                     case AdvertisementRecordType.DeviceAddress:
                        
-                        String str1 = BitConverter.ToString(Enumerable.Reverse(record.Data).ToArray()).Replace("-", ":");
-                        device.MacAddress = str1.ToUpper();
+                        device.MacAddress = BitConverter.ToString(Enumerable.Reverse(record.Data).ToArray()).Replace("-", ":").ToUpper();
 
                         break;
                 }
