@@ -17,7 +17,6 @@ using Syncfusion.SfDataGrid.XForms;
 using MvvmCross;
 using Color = Xamarin.Forms.Color;
 using Application = Xamarin.Forms.Application;
-using System.Threading.Tasks;
 using BT.View;
 using Rg.Plugins.Popup.Extensions;
 using Rg.Plugins.Popup.Services;
