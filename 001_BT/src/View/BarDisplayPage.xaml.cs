@@ -89,8 +89,7 @@ namespace BT.View
                     switch (bLEDevice.CurrentPageName)
                     {
                         case "Calibration":
-                            byte[] bytes1 = new byte[] { 0xAA, 0xBB };
-                            byte[] writeNetAddrPacket = sensorProtocolHandler.CreateRequestPacket(BT.Class.SensorProtocolHandler.EventType.WriteNetAddr, bytes1, 255);
+                            byte[] writeNetAddrPacket = sensorProtocolHandler.CreateRequestPacket(BT.Class.SensorProtocolHandler.EventType.WriteNetAddr, new byte[] { 0xAA, 0xBB }, 255);
                             Console.WriteLine("Write Net Address Request: " + BitConverter.ToString(writeNetAddrPacket));
                             break;
 
@@ -312,7 +311,7 @@ namespace BT.View
                             EmptyLabel.Text = $"{sensorDataParser.workParameters.EmptyFrequency}Hz";
                             FullLabel.Text = $"{sensorDataParser.workParameters.FullFrequency}Hz";
                             percentageLabel.Text = $"{sensorDataParser.workParameters.FuelPercent}%";
-                            percentageHeight.HeightRequest = (double)sensorDataParser.workParameters.LinearConvert(sensorDataParser.workParameters.FuelPercent, 0, 100, 0, 337);
+                            percentageHeight.HeightRequest = sensorDataParser.workParameters.LinearConvert(sensorDataParser.workParameters.FuelPercent, 0, 100, 0, 337);
                             FrequencyLabel.Text = $"{DateTime.Now:HH:mm:ss}:{sensorDataParser.workParameters.CurrentFrequency}Hz";
                         }
                     }
