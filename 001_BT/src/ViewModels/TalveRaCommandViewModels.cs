@@ -69,12 +69,11 @@ namespace BT.ViewModels
 
         public byte[] HexToBytes(string hexString)
         {
-            var hexText = hexString.Split(' ')
+            var bytes = hexString.Split(' ')
                             .Where(token => !string.IsNullOrEmpty(token))
                             .Select(token => Convert.ToByte(token, 16)).ToArray();
-            var checksum = new CRC8Calc().Checksum(hexText);
-            var command = hexText.Concat(new byte[] { checksum }).ToArray();
-            return command;
+            var checksum = new CRC8Calc().Checksum(bytes);
+            return bytes.Concat(new byte[] { checksum }).ToArray();
         }
 
         public string HexToText(string hexString)
@@ -288,8 +287,8 @@ namespace BT.ViewModels
                 else
                 {
                     string sensorType = string.Empty;
-                    string floor = hex.Substring(58,2);
-                    switch (floor)
+                    string sensorTypeCode = hex.Substring(58,2);
+                    switch (sensorTypeCode)
                     {
                         case "01":
                             sensorType = "AG-AF";
