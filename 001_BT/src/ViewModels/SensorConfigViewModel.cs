@@ -340,11 +340,11 @@ namespace BT.ViewModels
             }
         }
 
-        public async Task<BleMsg> UploadBLE_Log(AG_BFLS_Data bLEDevice)
+        public async Task<BleMsg> UploadBLE_Log(AG_BFLS_Data bflsData)
         {
             try
             {
-                string param = JsonConvert.SerializeObject(bLEDevice);
+                string param = JsonConvert.SerializeObject(bflsData);
                 return await ResponseMessage("", "InsertBLELog", param);
             }
             catch (Exception)
