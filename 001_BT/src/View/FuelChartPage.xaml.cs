@@ -168,7 +168,7 @@ namespace BT.View
 
                 StackLayout layout = new StackLayout { Orientation = StackOrientation.Horizontal };
 
-                StackLayout stack_29 = new StackLayout { Orientation = StackOrientation.Vertical };
+                StackLayout temperatureStack = new StackLayout { Orientation = StackOrientation.Vertical };
 
                 Label TemperatureLabel = new Label { Text = "Temperature:" };
                 Label Temperature = new Label { };
@@ -176,9 +176,9 @@ namespace BT.View
                 Temperature.TextColor = Color.White;
                 Temperature.SetBinding(Label.TextProperty, new Binding("Temperature"));
 
-                stack_29.Children.Add(TemperatureLabel);
-                stack_29.Children.Add(Temperature);
-                StackLayout stack_30 = new StackLayout { Orientation = StackOrientation.Vertical };
+                temperatureStack.Children.Add(TemperatureLabel);
+                temperatureStack.Children.Add(Temperature);
+                StackLayout frequencyStack = new StackLayout { Orientation = StackOrientation.Vertical };
 
                 Label FrequencyLabel = new Label { Text = "Frequency:" };
                 Label Frequency = new Label { };
@@ -186,10 +186,10 @@ namespace BT.View
                 Frequency.TextColor = Color.White;
                 Frequency.SetBinding(Label.TextProperty, new Binding("Frequency"));
 
-                stack_30.Children.Add(FrequencyLabel);
-                stack_30.Children.Add(Frequency);
+                frequencyStack.Children.Add(FrequencyLabel);
+                frequencyStack.Children.Add(Frequency);
 
-                StackLayout stack_31 = new StackLayout { Orientation = StackOrientation.Vertical };
+                StackLayout volumeStack = new StackLayout { Orientation = StackOrientation.Vertical };
 
                 Label VolumeLabel = new Label { Text = "Volume:" };
                 Label Volume = new Label { };
@@ -197,11 +197,11 @@ namespace BT.View
                 Volume.TextColor = Color.White;
                 Volume.SetBinding(Label.TextProperty, new Binding("Volume"));
 
-                stack_31.Children.Add(VolumeLabel);
-                stack_31.Children.Add(Volume);
+                volumeStack.Children.Add(VolumeLabel);
+                volumeStack.Children.Add(Volume);
 
 
-                StackLayout stack_32 = new StackLayout { Orientation = StackOrientation.Vertical };
+                StackLayout updateTimeStack = new StackLayout { Orientation = StackOrientation.Vertical };
 
                 Label UpdateTimeLabel = new Label { Text = "UpdateTime:" };
                 Label UpdateTime = new Label { };
@@ -209,13 +209,13 @@ namespace BT.View
                 UpdateTime.TextColor = Color.White;
                 UpdateTime.SetBinding(Label.TextProperty, new Binding("UpdateTime"));
 
-                stack_32.Children.Add(UpdateTimeLabel);
-                stack_32.Children.Add(UpdateTime);
+                updateTimeStack.Children.Add(UpdateTimeLabel);
+                updateTimeStack.Children.Add(UpdateTime);
 
-                layout.Children.Add(stack_29);
-                layout.Children.Add(stack_30);
-                layout.Children.Add(stack_31);
-                layout.Children.Add(stack_32);
+                layout.Children.Add(temperatureStack);
+                layout.Children.Add(frequencyStack);
+                layout.Children.Add(volumeStack);
+                layout.Children.Add(updateTimeStack);
                 return layout;
             });
 
