@@ -161,9 +161,9 @@ public partial class CalibrationPage : ContentPage
 
                     if (group_index == max)
                     {
-                        var commandBytes2 = BluetoothTarget.CreateCommandBytes(device, CommandType.WriteCalibrationData.GetDescription(),
+                        var commandBytes = BluetoothTarget.CreateCommandBytes(device, CommandType.WriteCalibrationData.GetDescription(),
                                                                               min.ToString("X2") + " " + inputHex.Trim());
-                        device.CalibrationDataQueueCache.Enqueue(commandBytes2);
+                        device.CalibrationDataQueueCache.Enqueue(commandBytes);
                         group_index = 0;
                         inputHex = "";
                         min += 10;
@@ -187,9 +187,9 @@ public partial class CalibrationPage : ContentPage
                     inputHex += "00 00 00 00 00 00 00 00 ";
                     group_index++;
                 }
-                var commandBytes3 = BluetoothTarget.CreateCommandBytes(device, CommandType.WriteCalibrationData.GetDescription(),
+                var commandBytes = BluetoothTarget.CreateCommandBytes(device, CommandType.WriteCalibrationData.GetDescription(),
                                                                       min.ToString("X2") + " " + inputHex.Trim());
-                device.CalibrationDataQueueCache.Enqueue(commandBytes3);
+                device.CalibrationDataQueueCache.Enqueue(commandBytes);
                 group_index = 0;
                 min = 0;
                 inputHex = "";
