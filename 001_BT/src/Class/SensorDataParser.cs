@@ -417,7 +417,7 @@ namespace BT.Class
             if ((crcData & 0x20) > 0) crc ^= 0x23;
             if ((crcData & 0x40) > 0) crc ^= 0x46;
             if ((crcData & 0x80) > 0) crc ^= 0x8C;
-            return (byte)(crc);
+            return crc;
         }
         public byte Checksum(byte[] val)
         {
