@@ -226,7 +226,7 @@ namespace BT.View
 
         void FuelCharts_SeriesRendered(object sender, EventArgs e)
         {
-            var t = sfChartLoging.RotateTo(90, 250);//旋轉 or 移動
+            sfChartLoging.RotateTo(90, 250);//旋轉 or 移動
 
             var w = sfChartLoging.Height;
             var h = sfChartLoging.Width;
