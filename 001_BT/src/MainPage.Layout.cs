@@ -304,7 +304,7 @@ namespace BT
                 HorizontalOptions = LayoutOptions.CenterAndExpand
             };
             Grid.SetRow(aboutButton, 6);
-            aboutButton.SetBinding(VisualElement.IsVisibleProperty, "IsDebug1");
+            aboutButton.SetBinding(VisualElement.IsVisibleProperty, "IsNotDebug");
             aboutButton.Clicked += About_Clicked;
             MainGrid.Children.Add(aboutButton);
 

@@ -160,7 +160,7 @@ namespace BT.Class
         }
 
 
-        public bool IsDebug1
+        public bool IsNotDebug
         {
             get => !(is_debug);
         }
