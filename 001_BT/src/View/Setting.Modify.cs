@@ -33,15 +33,13 @@ namespace BT.View
                     device.CommandQueueCache.Enqueue(command);
 
                     //修改LED灯
-                    bool? s = (LedSOnOffStatus.IsOn == true) ? true : false ;
-                    int s2 = (bool)s ? 1 : 0;
-                    command = BluetoothTarget.CreateCommandBytes(device, CommandType.OpenOrCloseLED.GetDescription(), s2.ToString("X2"));
+                    int led = LedSOnOffStatus.IsOn == true ? 1 : 0;
+                    command = BluetoothTarget.CreateCommandBytes(device, CommandType.OpenOrCloseLED.GetDescription(), led.ToString("X2"));
                     device.CommandQueueCache.Enqueue(command);
 
                     //修改重启保存
-                    bool? r = (RestartIsWork.IsOn == true) ? true : false;
-                    int r2 = (bool)r ? 1 : 0;
-                    command = BluetoothTarget.CreateCommandBytes(device, CommandType.SetAfterPowerCycle.GetDescription() , r2.ToString("X2"));
+                    int restartWork = RestartIsWork.IsOn == true ? 1 : 0;
+                    command = BluetoothTarget.CreateCommandBytes(device, CommandType.SetAfterPowerCycle.GetDescription() , restartWork.ToString("X2"));
                     device.CommandQueueCache.Enqueue(command);
 
                     //修改广播数据协议
