@@ -242,16 +242,14 @@ namespace BT.View
                             device.CommandQueueCache.Enqueue(Class.BluetoothTarget.CreateCommandBytes(device, Class.CommandType.All.GetDescription()));
                         }
        
-                        string returnMessage = v.Substring(12, 2) == "00" ? SuccessMessage : FailMessage;
-                        message = returnMessage;
+                        message = v.Substring(12, 2) == "00" ? SuccessMessage : FailMessage;
                         break;
                     case "11":
                         if (v.Substring(12, 2) == "00")
                         {
                             device.CommandQueueCache.Enqueue(Class.BluetoothTarget.CreateCommandBytes(device, Class.CommandType.All.GetDescription()));
                         } 
-                        string returnMessageAck = v.Substring(12, 2) == "00" ? SuccessMessage : FailMessage;
-                        message = returnMessageAck;
+                        message = v.Substring(12, 2) == "00" ? SuccessMessage : FailMessage;
                         break;
                     case "0F":
                         message = v.Substring(12, 2) == "00" ? SuccessMessage : FailMessage;
