@@ -49,8 +49,8 @@ namespace BT.View
 
                         break;
                     case "14":
-                        UInt16 uint16 = Convert.ToUInt16(v.Substring(12, 4), 16);
-                        device.Voltage = $"{uint16 / 100f:f2}V";
+                        UInt16 voltage = Convert.ToUInt16(v.Substring(12, 4), 16);
+                        device.Voltage = $"{voltage / 100f:f2}V";
                         device.Temperature = Convert.ToInt16(v.Substring(16, 4), 16) * 0.125;
                         device.Temp = $"{device.Temperature:f2} ℃";
                         device.version_number = Convert.ToInt16(v.Substring(20, 2), 16) / 10.0;
