@@ -166,8 +166,7 @@ namespace BT.View
                 {
                     try
                     {
-                        var ble = await adapter.ConnectToKnownDeviceAsync(ble_grid, cancellationToken: cts.Token);
-                        device.BleDevice = ble;
+                        device.BleDevice = await adapter.ConnectToKnownDeviceAsync(ble_grid, cancellationToken: cts.Token);
                         Console.WriteLine("BLE Connected");
                     }
                     catch (TaskCanceledException)
