@@ -46,11 +46,11 @@ namespace BT.View
 
             try
             {
-                string Data1 = $"{Convert.ToInt32(newPassword.Substring(0, 1)).ToString("x2")} {Convert.ToInt32(newPassword.Substring(1, 1)).ToString("x2")} {Convert.ToInt32(newPassword.Substring(2, 1)).ToString("x2")} {Convert.ToInt32(newPassword.Substring(3, 1)).ToString("x2")} {Convert.ToInt32(newPassword.Substring(4, 1)).ToString("x2")} {Convert.ToInt32(newPassword.Substring(5, 1)).ToString("x2")} {Convert.ToInt32(newPassword.Substring(6, 1)).ToString("x2")} {Convert.ToInt32(newPassword.Substring(7, 1)).ToString("x2")}";
+                string passwordHex = $"{Convert.ToInt32(newPassword.Substring(0, 1)).ToString("x2")} {Convert.ToInt32(newPassword.Substring(1, 1)).ToString("x2")} {Convert.ToInt32(newPassword.Substring(2, 1)).ToString("x2")} {Convert.ToInt32(newPassword.Substring(3, 1)).ToString("x2")} {Convert.ToInt32(newPassword.Substring(4, 1)).ToString("x2")} {Convert.ToInt32(newPassword.Substring(5, 1)).ToString("x2")} {Convert.ToInt32(newPassword.Substring(6, 1)).ToString("x2")} {Convert.ToInt32(newPassword.Substring(7, 1)).ToString("x2")}";
 
                 devices.NewPassword = newPassword;
 
-                var bytecomand = BluetoothTarget.CreateCommandBytes(devices, CommandType.SetPassword.GetDescription(), Data1);
+                var bytecomand = BluetoothTarget.CreateCommandBytes(devices, CommandType.SetPassword.GetDescription(), passwordHex);
                 await devices.Characteristic.WriteAsync(bytecomand);
             }
             catch (FormatException)
