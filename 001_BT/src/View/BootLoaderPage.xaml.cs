@@ -51,9 +51,9 @@ namespace BT.View
             }
             else
             {
-                Color disable = (Color)Application.Current.Resources["labTextColor"];
+                Color textColor = (Color)Application.Current.Resources["labTextColor"];
                 Color info = (Color)Application.Current.Resources["Blue"];
-                Button.TextColor = disable;
+                Button.TextColor = textColor;
                 Button.BorderColor = info;
             }
             Button.IsEnabled = !isDisable;
