@@ -518,8 +518,6 @@ namespace BT
 
         private async Task ProcessDeviceQueue(CancellationToken cancellationToken)
         {
-            var resources = App.Current.Resources;
-
             while (!cancellationToken.IsCancellationRequested)
             {
                 AG_BFLS_Data device = null;
@@ -542,15 +540,7 @@ namespace BT
                         if (existingDevice.bleId == device.bleId)
                         {
                             bool isError = CheckBleDataIsError(device, existingDevice);
-                            Device.BeginInvokeOnMainThread(() =>
-                            {
-                                var DevBle = viewModel.DeviceList.FirstOrDefault(d => d.BleDevice.Id.ToString() == device.bleId);
-                                if (DevBle != null )
-                                {
-                                    DevBle.IsErrorData = isError;
-                                    DevBle.SaveOkBackColor = (Color)resources[isError ? "Red" : "Green"];
-                                }
-                            });
+                            ShowCheckResult(device.bleId, isError);
 
                             if (isError)
                             {
@@ -574,21 +564,26 @@ namespace BT
                             _blue_datas.Enqueue(device);
                         }
 
-                        bool isError = CheckBleDataIsError(device);
-                        Device.BeginInvokeOnMainThread(() =>
-                        {
-                            var DevBle = viewModel.DeviceList.FirstOrDefault(d => d.BleDevice.Id.ToString() == device.bleId);
-                            if (DevBle != null)
-                            {
-                                DevBle.IsErrorData = isError;
-                                DevBle.SaveOkBackColor = (Color)resources[isError ? "Red" : "Green"];
-                            }
-                        });
+                        ShowCheckResult(device.bleId, CheckBleDataIsError(device));
                          
                     }
                 }
                 await Task.Delay(50);
             }
+        }
+
+        // The list row's colours are set on the main thread, which StopProcessing blocks while it waits for this loop.
+        private void ShowCheckResult(string bleId, bool isError)
+        {
+            Device.BeginInvokeOnMainThread(() =>
+            {
+                var DevBle = viewModel.DeviceList.FirstOrDefault(d => d.BleDevice.Id.ToString() == bleId);
+                if (DevBle != null)
+                {
+                    DevBle.IsErrorData = isError;
+                    DevBle.SaveOkBackColor = (Color)App.Current.Resources[isError ? "Red" : "Green"];
+                }
+            });
         }
 
         private async Task WriteDeviceToDB(CancellationToken cancellationToken)
